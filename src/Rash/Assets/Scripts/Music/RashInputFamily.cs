@@ -1,0 +1,7 @@
+public enum RashInputFamily
+{
+    Keyboard,
+    Xbox,
+    PlayStation,
+    Genesis
+}

@@ -1,0 +1,7 @@
+public enum RashStrike
+{
+    Punch,
+    Kick,
+    Backhand,
+    Weapon
+}

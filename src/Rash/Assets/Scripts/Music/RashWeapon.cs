@@ -1,0 +1,9 @@
+public enum RashWeapon
+{
+    None,
+    Club,
+    Chain,
+    Crowbar,
+    CattleProd,
+    OilCan
+}
