@@ -275,6 +275,6 @@ public sealed class RashPolice
         Rider.Reaction = 0.55f;
         if (strike == RashStrike.Kick) RashRaceState.ShoveRider(Rider, Rider.Lane < race.PlayerLane ? -1 : 1);
         if (weapon == RashWeapon.CattleProd) Rider.Stun = 3f;
-        if (Rider.Balance == 0f) race.CrashAuxiliaryRider(Rider, null, fatal: true);
+        if (Rider.Balance == 0f) race.CrashAuxiliaryRider(Rider, null, coast: true);
     }
 }

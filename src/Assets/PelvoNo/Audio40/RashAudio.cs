@@ -168,7 +168,7 @@ public sealed class RashAudio : MonoBehaviour
 
     public void Person(RashRoadActors.Kind kind)
     {
-        if (kind == RashRoadActors.Kind.Jogger) Play(new[] { 18, 20, 23 }[variant++ % 3]);
+        if (kind == RashRoadActors.Kind.Pedestrian) Play(new[] { 18, 20, 23 }[variant++ % 3]);
         else if (kind == RashRoadActors.Kind.FlagGirl) Play(9 + (variant++ % 3));
         else if (kind == RashRoadActors.Kind.SmallAnimal) Play(37);
         else if (kind == RashRoadActors.Kind.LargeAnimal) Play(variant++ % 2 == 0 ? 30 : 29);

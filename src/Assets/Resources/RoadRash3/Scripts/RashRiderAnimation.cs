@@ -46,7 +46,7 @@ public sealed class RashRiderAnimation:MonoBehaviour
     void ShowLean(){if(!image||library==null)return;if(stunRemaining>0){ShowStun();return;}if(rampFlight>0){image.flipX=false;Show("airborne_tucked");return;}if(police&&Mathf.Abs(lean)>.12f){image.flipX=lean<0;Show(Mathf.Abs(lean)>.75f?"police_lean_hard":Mathf.Abs(lean)>.4f?"police_lean_medium":"police_lean_mild");return;}if(Mathf.Abs(lean)>.45f){image.flipX=lean<0;Show("lean_static");return;}image.flipX=false;Show(wheelie>.08f?(wheelie>.55f?"wheelie_01":"wheelie_00"):library.idle);}
     public void SetRampFlight(float remaining){rampFlight=remaining;if(!down&&current==null)ShowLean();}
     public void SetWheelie(float amount){wheelie=amount;if(!down&&current==null)ShowLean();}
-    public void ShowRecovery(string frame,bool flip=false){if(image)image.flipX=flip;Show(frame);}
+    public void ShowRecovery(string frame,bool flip=false,bool hold=false){if(image)image.flipX=flip;Show(frame);}
     public void SetCelebrating(bool active,float time){celebrating=active;celebrationTime=time;if(active){current=null;down=false;stunRemaining=0;image.flipX=false;Show(time%.6f<.3f?"celebrate_high":"celebrate_low");}}
     public void SetStunned(float remaining){bool ended=stunRemaining>0&&remaining<=0;stunRemaining=Mathf.Max(0,remaining);if(down)return;if(stunRemaining>0){current=null;elapsed=0;image.flipX=false;ShowStun();}else if(ended)ShowLean();}
     void ShowStun(){float age=Mathf.Max(0,3-stunRemaining);string frame=age<.12f?"stun_01":"stun_0"+new int[]{2,3,5,4}[Mathf.FloorToInt((age-.12f)*60/7)%4];Show(frame);}
