@@ -128,7 +128,7 @@ public sealed partial class RashPrototype : MonoBehaviour {
     // Pause over a race or its ending: Return, P, the pad's start or a lost pad.
     bool Paused() {
         if (!paused) {
-            if (!input.Down(KeyCode.Return) && !input.Down(KeyCode.P) && !input.Disconnected) {
+            if (!(screen == Mode.Racing && input.Down(KeyCode.Return)) && !input.Down(KeyCode.P) && !input.Disconnected) {
                 if (input.Down(KeyCode.F4)) art.Toggle();
                 return false;
             }
