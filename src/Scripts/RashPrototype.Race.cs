@@ -7,7 +7,7 @@ public sealed partial class RashPrototype {
     const float HalfRoad = RashRaceState.RoadWidth * .5f, OffRoad = 6.934375f;
     RashRaceState race; RashPolice police; RashTraffic traffic; RashCrossTraffic cross; RashRoadActors actors; RashOilCans oilCans; RashTrafficHorns horns;
     RashNitro nitro; RashJumpAudio jumpAudio; RashCrestMotion[] crests; RashHazardMotion playerHazards; RashTireSmoke tireSmoke; RashCockpitUnderlay underlay;
-    RawImage roadView; Material solid; Transform player, policeRoot, courseRoot; readonly Transform[] rivals = new Transform[RashRaceState.RivalCount];
+    RawImage roadView; Material solid; Camera[] mirrors; Transform player, policeRoot, courseRoot; readonly Transform[] rivals = new Transform[RashRaceState.RivalCount];
     readonly RashPlayerRecovery[] recoveries = new RashPlayerRecovery[RashRaceState.RivalCount + 2];
     readonly List<Transform> cars = new List<Transform>(), crossCars = new List<Transform>(), actorSprites = new List<Transform>(), cans = new List<Transform>();
     readonly List<RashRoadObstacle> obstacles = new List<RashRoadObstacle>();
@@ -18,7 +18,7 @@ public sealed partial class RashPrototype {
     void BuildWorld(Transform ui) {
         solid = Resources.Load<Material>("RoadRash3/runtime_solid");
         roadCamera = View("Road camera", 320, 152); roadCamera.farClipPlane = 600;
-        var left = View("Left mirror", 64, 35); var right = View("Right mirror", 64, 35);
+        mirrors = new[] { View("Left mirror", 64, 35), View("Right mirror", 64, 35) }; var left = mirrors[0]; var right = mirrors[1];
         roadView = new GameObject("Road view", typeof(RectTransform), typeof(RawImage)).GetComponent<RawImage>();
         roadView.transform.SetParent(ui, false); roadView.texture = roadCamera.targetTexture; roadView.enabled = false;
         audio.Initialize(roadCamera); art.SetCamera(roadCamera); art.RearView = left.targetTexture; art.RightRearView = right.targetTexture;
@@ -291,6 +291,7 @@ public sealed partial class RashPrototype {
         Vector2 at = mounted ? new Vector2(lane, distance) : race.FootPosition; float view = at.y - 10;
         roadCamera.transform.position = RashCourse.Point(view, at.x * .8f) + Vector3.up * 5.5f;
         roadCamera.transform.rotation = Quaternion.Euler(10, RashCourse.Heading(view), 0);
+        for (int i = 0; i < 2; i++) { mirrors[i].transform.position = RashCourse.Point(at.y, at.x + (i * 2 - 1) * .6f) + Vector3.up * 2.5f; mirrors[i].transform.rotation = Quaternion.Euler(5, RashCourse.Heading(at.y) + 180, 0); }
     }
     void Place(Transform root, Vector2 at, float height, float yaw) {
         root.position = RashCourse.Point(at.y, at.x) + Vector3.up * height; root.rotation = Quaternion.Euler(0, RashCourse.Heading(at.y) + yaw, 0);
