@@ -34,6 +34,8 @@ public class JobTests {
         Assert.Equal(RashRaceState.Phase.Running, game.Race.State);
         Assert.True(game.Race.PlayerDistance > 200 && game.Race.Place < 15);
         Assert.True(game.Get<RashPlayerProfile>("profile").stats.hitsLanded > 0);
+        game.Run(21, "16 key down RightArrow", "17 key up RightArrow");
+        Assert.True(game.Get<float>("lane") > 7); Assert.InRange(game.Get<float>("speed"), RashOffRoad.SpeedFloor - .01f, 40);
     }
 
     [Fact] public void ACrashThrowsThePlayerWhoWalksBackToTheBike() {

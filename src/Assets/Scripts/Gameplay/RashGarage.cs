@@ -78,7 +78,7 @@ public sealed class RashGarage
         lastRace = raceId;
         int delta = finished ? RashBikeCatalog.Prize(place, level) : reason == "BUSTED" ?
             -Mathf.Clamp(level, 1, 5) * 200 : -(Bike.price / 10 * 10 / 100) * 10;
-        int before = Cash;
+        int before = state.cash;
         if (!UnlimitedMoney) state.cash = Mathf.Clamp(Cash + delta, 0, MaxCash);
         LastReceipt = new Receipt { Label = finished ? "PRIZE" : reason == "BUSTED" ? "FINE" : "REPAIRS",
             Delta = state.cash - before, Cash = Cash };
