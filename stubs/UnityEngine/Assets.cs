@@ -17,11 +17,8 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         readonly byte[] data;
-        public TextAsset(string text) : this(Encoding.UTF8.GetBytes(text)) { }
         internal TextAsset(byte[] data) => this.data = data;
         public string text => Encoding.UTF8.GetString(data).TrimStart('\uFEFF');
-        public byte[] bytes => (byte[])data.Clone();
-        public override string ToString() => text;
     }
 
     // Files under Root: .json/.txt/.bytes -> TextAsset, .png -> Texture2D, .wav -> AudioClip, .mat (JSON {"shader":"Name"}) -> Material.
@@ -52,7 +49,6 @@ namespace UnityEngine
         }
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
         {
             int slash = path.LastIndexOf('/');
@@ -117,7 +113,6 @@ namespace UnityEngine
             IncludeFields = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { FieldsOnly } }
         };
-        static readonly JsonSerializerOptions pretty = new(options) { WriteIndented = true };
 
         static void FieldsOnly(JsonTypeInfo info)
         {
@@ -133,8 +128,7 @@ namespace UnityEngine
             try { return JsonSerializer.Deserialize(json, type, options); }
             catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
         }
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? pretty : options);
+        public static string ToJson(object obj) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), options);
     }
 
     // In memory; FilePath and Load are the stand-in's own. Save writes {key: value} when something changed since Load/Save,
@@ -184,13 +178,7 @@ namespace UnityEngine
         static void Set(string key, object value) { values[key] = value; dirty = true; }
         static T Get<T>(string key, T fallback) => values.TryGetValue(key, out object v) && v is T t ? t : fallback;
         public static bool HasKey(string key) => values.ContainsKey(key);
-        public static void DeleteKey(string key) { if (values.Remove(key)) dirty = true; }
-        public static void DeleteAll() { values.Clear(); dirty = true; }
         public static void SetString(string key, string value) => Set(key, value ?? "");
-        public static void SetInt(string key, int value) => Set(key, value);
-        public static void SetFloat(string key, float value) => Set(key, value);
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
-        public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
-        public static float GetFloat(string key, float defaultValue = 0f) => Get(key, defaultValue);
     }
 }

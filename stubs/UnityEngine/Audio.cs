@@ -7,7 +7,6 @@ namespace UnityEngine
     public static class AudioSettings
     {
         public static double dspTime => EngineLoop.clock;
-        public static int outputSampleRate => 48000;
     }
 
     public sealed class AudioClip : Object
@@ -18,15 +17,11 @@ namespace UnityEngine
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
         public bool GetData(float[] buffer, int offsetSamples)
         {
             for (int i = 0; i < buffer.Length; i++) buffer[i] = data.Length == 0 ? 0 : data[(offsetSamples * channels + i) % data.Length];
             return true;
         }
-        public bool SetData(float[] buffer, int offsetSamples) { Array.Copy(buffer, 0, data, offsetSamples * channels, Math.Min(buffer.Length, data.Length - offsetSamples * channels)); return true; }
 
         // PCM 8/16/24/32-bit or IEEE float 32-bit RIFF WAVE.
         internal static AudioClip FromWav(byte[] b)
@@ -58,22 +53,21 @@ namespace UnityEngine
         }
     }
 
-    public class AudioBehaviour : Behaviour { }
-    public sealed class AudioListener : AudioBehaviour { public static float volume = 1; public static bool pause; }
+    public sealed class AudioListener : Behaviour { }
 
-    public sealed class AudioSource : AudioBehaviour
+    public sealed class AudioSource : Behaviour
     {
         AudioClip audioClip;
         bool playing, paused;
         double t0;  // dsp time at which sample s0 plays (a scheduled start may lie ahead)
         long s0;    // position at t0, or the position kept while stopped/paused
-        public float volume = 1, pitch = 1, panStereo, spatialBlend, dopplerLevel = 1, reverbZoneMix = 1, minDistance = 1, maxDistance = 500;
+        public float volume = 1, panStereo, spatialBlend, dopplerLevel = 1;
         public int priority = 128;
-        public bool loop, playOnAwake = true, mute, ignoreListenerPause, bypassEffects;
+        public bool loop, playOnAwake = true;
         public AudioClip clip { get => audioClip; set { if (!ReferenceEquals(value, audioClip)) { audioClip = value; playing = paused = false; s0 = 0; } } }
 
         static double Now => AudioSettings.dspTime;
-        long Played(double dsp) => dsp <= t0 ? 0 : (long)Math.Floor((dsp - t0) * audioClip.frequency * pitch + 1e-6);
+        long Played(double dsp) => dsp <= t0 ? 0 : (long)Math.Floor((dsp - t0) * audioClip.frequency + 1e-6);
         bool Ended(double dsp) => !loop && s0 + Played(dsp) >= audioClip.samples;
         void Check() { if (playing && !paused && (!audioClip || Ended(Now))) { playing = false; s0 = 0; } }
 
@@ -83,10 +77,8 @@ namespace UnityEngine
             get { Check(); if (!playing || paused || !audioClip) return (int)s0; long p = s0 + Played(Now); return (int)(loop && audioClip.samples > 0 ? p % audioClip.samples : p); }
             set { Check(); if (playing && !paused && Now > t0) t0 = Now; s0 = Math.Max(0, value); }
         }
-        public float time { get => audioClip && audioClip.frequency > 0 ? (float)timeSamples / audioClip.frequency : 0f; set => timeSamples = audioClip ? (int)(value * audioClip.frequency) : 0; }
         public void Play() { if (!audioClip) return; if (isPlaying || paused) s0 = 0; t0 = Now; playing = true; paused = false; }
         public void PlayScheduled(double time) { if (!audioClip) return; if (isPlaying) s0 = 0; t0 = Math.Max(time, Now); playing = true; paused = false; }
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1) { }
         public void Stop() { playing = paused = false; s0 = 0; }
         public void Pause() { if (!isPlaying) return; s0 += Played(Now); t0 = Now; paused = true; }
         public void UnPause() { if (!paused) return; t0 = Now; paused = false; }

@@ -17,17 +17,16 @@ namespace UnityEngine
         internal static readonly List<Object> pending = new();
         internal static readonly List<Coroutine> routines = new();
         internal static int frame;
-        internal static double clock, scaledClock;
+        internal static double clock;
         public static int? QuitCode { get; internal set; }
-        public static bool Quitting => QuitCode != null;
 
         public static void Reset()
         {
             foreach (Component c in components) { c.destroyed = true; c.gameObject.destroyed = true; }
             components.Clear(); pending.Clear(); routines.Clear();
-            frame = 0; clock = scaledClock = 0; Time.timeScale = 1; QuitCode = null;
+            frame = 0; clock = 0; QuitCode = null;
             InputFeed.Reset(); PlayerPrefs.Reset(); Screen.Reset(); Resources.Reset(); Random.InitState(0);
-            Application.Reset(); Camera.onPreCull = Camera.onPreRender = Camera.onPostRender = null;
+            Application.Reset(); Camera.onPreCull = Camera.onPostRender = null;
             RenderTexture.active = null; GUI.Reset(); Event.current = null;
         }
 
@@ -42,7 +41,7 @@ namespace UnityEngine
 
         public static void Frame()
         {
-            frame++; clock = frame * (double)FrameTime; scaledClock += FrameTime * (double)Time.timeScale;
+            frame++; clock = frame * (double)FrameTime;
             InputFeed.BeginFrame();
             foreach (MonoBehaviour b in Live())
                 if (!b.started && b.awake && b.isActiveAndEnabled)
@@ -60,9 +59,8 @@ namespace UnityEngine
             var gui = Live().Where(b => Methods(b.GetType())[(int)Msg.OnGUI] != null).OrderByDescending(b => b.guiDepth).ToArray();
             if (gui.Length > 0)
             {
-                GUI.Drawn.Clear();
-                bool alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt), shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-                var events = InputFeed.KeyEvents.Select(k => new Event { type = k.down ? EventType.KeyDown : EventType.KeyUp, keyCode = k.key, alt = alt, shift = shift }).ToList();
+                bool alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
+                var events = InputFeed.KeyEvents.Select(k => new Event { type = k.down ? EventType.KeyDown : EventType.KeyUp, keyCode = k.key, alt = alt }).ToList();
                 events.Add(new Event { type = EventType.Repaint });
                 foreach (Event e in events)
                 {
@@ -141,7 +139,7 @@ namespace UnityEngine
             {
                 if (!c.routine.MoveNext()) { c.done = true; return; }
                 c.wait = c.routine.Current;
-                if (c.wait is IEnumerator e && c.wait is not CustomYieldInstruction) c.wait = StartCoroutine(c.owner, e);
+                if (c.wait is IEnumerator e) c.wait = StartCoroutine(c.owner, e);
             }
             catch (Exception e) { c.done = true; Debug.LogException(e); }
         }
@@ -175,27 +173,22 @@ namespace UnityEngine
         }
     }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
         public RuntimeInitializeLoadType loadType { get; }
-        public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) => this.loadType = loadType;
     }
 
     // Fixed 1/60 s frame clock; realtimeSinceStartup is on the same clock, so runs are deterministic.
     public static class Time
     {
-        public static float timeScale = 1;
         public static int frameCount => EngineLoop.frame;
-        public static float deltaTime => EngineLoop.FrameTime * timeScale;
-        public static float unscaledDeltaTime => EngineLoop.FrameTime;
-        public static float time => (float)EngineLoop.scaledClock;
+        public static float deltaTime => EngineLoop.FrameTime;
         public static float unscaledTime => (float)EngineLoop.clock;
         public static float realtimeSinceStartup => (float)EngineLoop.clock;
-        public static double realtimeSinceStartupAsDouble => EngineLoop.clock;
     }
 
     public static class Random
@@ -203,7 +196,6 @@ namespace UnityEngine
         static System.Random rng = new(0);
         public static void InitState(int seed) => rng = new System.Random(seed);
         public static float value => (float)(rng.Next(0, 16777217) / 16777216.0);
-        public static float Range(float min, float max) => min + (max - min) * value;
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
     }
 
@@ -214,11 +206,8 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         public static bool isEditor => false;
-        public static bool isPlaying => true;
-        public static int targetFrameRate = -1;
-        public static void Quit() => Quit(0);
         public static void Quit(int exitCode) { if (EngineLoop.QuitCode != null) return; EngineLoop.QuitCode = exitCode; PlayerPrefs.Save(); }
-        internal static void Reset() { logMessageReceived = null; targetFrameRate = -1; }
+        internal static void Reset() { logMessageReceived = null; }
         internal static void Log(string text, string stack, LogType type)
         {
             if (type == LogType.Log) Console.Out.WriteLine(text); else Console.Error.WriteLine(type == LogType.Exception ? text + "\n" + stack : text);

@@ -12,7 +12,7 @@ namespace UnityEngine
     {
         internal static int frame, nextId; internal static float mouseX, mouseY;
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        internal static readonly Dictionary<KeyCode, int> downAt = new Dictionary<KeyCode, int>(), upAt = new Dictionary<KeyCode, int>();
+        internal static readonly Dictionary<KeyCode, int> downAt = new Dictionary<KeyCode, int>();
         internal static readonly List<IS.InputDevice> devices = new List<IS.InputDevice>();
         internal static IS.Keyboard keyboard; internal static IS.Mouse mouse; internal static IS.Gamepad pad; internal static IS.Joystick joy;
         static readonly List<Action> queue = new List<Action>();
@@ -26,7 +26,7 @@ namespace UnityEngine
         public static void Reset() { IS.InputSystem.ClearListeners(); Init(); }
         static void Init()
         {
-            frame = nextId = 0; mouseX = mouseY = 0; held.Clear(); downAt.Clear(); upAt.Clear(); queue.Clear(); keyEvents.Clear(); devices.Clear();
+            frame = nextId = 0; mouseX = mouseY = 0; held.Clear(); downAt.Clear(); queue.Clear(); keyEvents.Clear(); devices.Clear();
             pad = null; joy = null; devices.Add(keyboard = new IS.Keyboard()); devices.Add(mouse = new IS.Mouse());
         }
 
@@ -46,7 +46,7 @@ namespace UnityEngine
 
         /// <summary>control: buttonSouth buttonEast buttonWest buttonNorth start select leftShoulder rightShoulder leftTrigger rightTrigger dpad/up|down|left|right (x), dpad or leftStick (x y).</summary>
         public static void Pad(string control, float x, float y = 0) { var p = pad ??= new IS.Gamepad(); Set(p, Find(p, control), x, y); }
-        public static void PadRemove() => queue.Add(() => { if (pad == null || !devices.Remove(pad)) return; Array.Clear(pad.state, 0, pad.state.Length); pad.lowFrequencyMotorSpeed = pad.highFrequencyMotorSpeed = 0; });
+        public static void PadRemove() => queue.Add(() => { if (pad == null || !devices.Remove(pad)) return; Array.Clear(pad.state, 0, pad.state.Length); });
         /// <summary>control: "button1".."button12" (x) or "stick" (x y).</summary>
         public static void Joystick(string control, float x, float y = 0) { var j = joy ??= new IS.Joystick(); Set(j, Find(j, control), x, y); }
 
@@ -75,7 +75,7 @@ namespace UnityEngine
         static void ApplyKey(KeyCode key, bool down)
         {
             if (held.Contains(key) == down) return;
-            if (down) { held.Add(key); downAt[key] = frame; } else { held.Remove(key); upAt[key] = frame; }
+            if (down) { held.Add(key); downAt[key] = frame; } else held.Remove(key);
             if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6)
             {
                 var b = key == KeyCode.Mouse0 ? mouse.leftButton : key == KeyCode.Mouse1 ? mouse.rightButton : key == KeyCode.Mouse2 ? mouse.middleButton : null;
@@ -95,7 +95,7 @@ namespace UnityEngine
                 if (c is ButtonControl b)
                 {
                     bool was = b.Pressed(d.state), now = b.Pressed(s);
-                    if (now && !was) b.pressFrame = frame; else if (was && !now) b.releaseFrame = frame;
+                    if (now && !was) b.pressFrame = frame;
                 }
             d.state = s;
         }

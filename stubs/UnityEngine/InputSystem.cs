@@ -40,7 +40,6 @@ namespace UnityEngine.InputSystem
                     return c as TControl ?? throw new InvalidOperationException($"Expected control '{full}' to be of type '{typeof(TControl).Name}' but is of type '{c.GetType().Name}' instead!");
             return null;
         }
-        public override string ToString() => $"{layout}:{path}";
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
@@ -73,33 +72,32 @@ namespace UnityEngine.InputSystem
             var c = new T { dev = this, par = p ?? this, slot = state.Length, synth = synthetic, name = n, displayName = n, layout = typeof(T).Name.Replace("Control", "") };
             state = new float[state.Length + slots]; controls.Add(c); return c;
         }
-        internal ButtonControl Derived(InputControl p, string n, Func<float[], float> f, bool synthetic = true) { var b = Add<ButtonControl>(n, 0, p, synthetic); b.calc = f; return b; }
+        internal ButtonControl Derived(InputControl p, string n, Func<float[], float> f) { var b = Add<ButtonControl>(n, 0, p, true); b.calc = f; return b; }
         internal StickControl Stick(string n)
         {
             var st = Add<StickControl>(n, 2); int o = st.slot;
-            st.up = Derived(st, "up", s => Math.Max(0f, s[o + 1])); st.down = Derived(st, "down", s => Math.Max(0f, -s[o + 1]));
-            st.left = Derived(st, "left", s => Math.Max(0f, -s[o])); st.right = Derived(st, "right", s => Math.Max(0f, s[o])); return st;
+            Derived(st, "up", s => Math.Max(0f, s[o + 1])); Derived(st, "down", s => Math.Max(0f, -s[o + 1]));
+            Derived(st, "left", s => Math.Max(0f, -s[o])); Derived(st, "right", s => Math.Max(0f, s[o])); return st;
         }
     }
 
     public class Gamepad : InputDevice
     {
-        public ButtonControl buttonSouth { get; } public ButtonControl buttonEast { get; } public ButtonControl buttonWest { get; } public ButtonControl buttonNorth { get; }
-        public ButtonControl leftShoulder { get; } public ButtonControl rightShoulder { get; } public ButtonControl leftTrigger { get; } public ButtonControl rightTrigger { get; }
-        public ButtonControl startButton { get; } public ButtonControl selectButton { get; } public DpadControl dpad { get; } public StickControl leftStick { get; }
-        /// <summary>Stand-in only: the speeds last given to SetMotorSpeeds (zeroed when the pad is removed).</summary>
-        public float lowFrequencyMotorSpeed { get; internal set; }
-        public float highFrequencyMotorSpeed { get; internal set; }
+        public ButtonControl buttonSouth { get; } public ButtonControl buttonEast { get; } public ButtonControl leftTrigger { get; } public ButtonControl rightTrigger { get; }
+        public ButtonControl startButton { get; } public DpadControl dpad { get; } public StickControl leftStick { get; }
         public static Gamepad current => InputFeed.pad != null && InputFeed.pad.added ? InputFeed.pad : null;
         internal Gamepad() : base("Gamepad", "Gamepad", "Gamepad", new InputDeviceDescription { interfaceName = "XInput", product = "Xbox Controller" })
         {
-            buttonSouth = Add<ButtonControl>("buttonSouth"); buttonEast = Add<ButtonControl>("buttonEast"); buttonWest = Add<ButtonControl>("buttonWest"); buttonNorth = Add<ButtonControl>("buttonNorth");
-            leftShoulder = Add<ButtonControl>("leftShoulder"); rightShoulder = Add<ButtonControl>("rightShoulder"); leftTrigger = Add<ButtonControl>("leftTrigger"); rightTrigger = Add<ButtonControl>("rightTrigger");
-            startButton = Add<ButtonControl>("start"); selectButton = Add<ButtonControl>("select");
+            buttonSouth = Add<ButtonControl>("buttonSouth"); buttonEast = Add<ButtonControl>("buttonEast"); Add<ButtonControl>("buttonWest"); Add<ButtonControl>("buttonNorth");
+            Add<ButtonControl>("leftShoulder"); Add<ButtonControl>("rightShoulder"); leftTrigger = Add<ButtonControl>("leftTrigger"); rightTrigger = Add<ButtonControl>("rightTrigger");
+            startButton = Add<ButtonControl>("start"); Add<ButtonControl>("select");
             var d = dpad = Add<DpadControl>("dpad", 0);
             d.up = Add<ButtonControl>("up", 1, d); d.down = Add<ButtonControl>("down", 1, d); d.left = Add<ButtonControl>("left", 1, d); d.right = Add<ButtonControl>("right", 1, d);
             leftStick = Stick("leftStick");
         }
+        // Stand-in only: the speeds last given to SetMotorSpeeds.
+        public float lowFrequencyMotorSpeed { get; private set; }
+        public float highFrequencyMotorSpeed { get; private set; }
         public virtual void SetMotorSpeeds(float lowFrequency, float highFrequency)
         {
             if (!added) throw new InvalidOperationException("Cannot send commands to device '" + name + "': it is not added");
@@ -113,43 +111,35 @@ namespace UnityEngine.InputSystem
         public static Keyboard current => InputFeed.keyboard != null && InputFeed.keyboard.added ? InputFeed.keyboard : null;
         internal Keyboard() : base("Keyboard", "Keyboard", "Keyboard", new InputDeviceDescription { interfaceName = "RawInput" })
         {
-            var t = new List<(KeyCode, string)> { (KeyCode.Return, "enter"), (KeyCode.KeypadEnter, "numpadEnter"), (KeyCode.Escape, "escape"), (KeyCode.Space, "space"), (KeyCode.Tab, "tab"),
-                (KeyCode.Backspace, "backspace"), (KeyCode.UpArrow, "upArrow"), (KeyCode.DownArrow, "downArrow"), (KeyCode.LeftArrow, "leftArrow"), (KeyCode.RightArrow, "rightArrow"),
+            var t = new List<(KeyCode, string)> { (KeyCode.Return, "enter"), (KeyCode.KeypadEnter, "numpadEnter"), (KeyCode.Escape, "escape"), (KeyCode.Space, "space"),
+                (KeyCode.UpArrow, "upArrow"), (KeyCode.DownArrow, "downArrow"), (KeyCode.LeftArrow, "leftArrow"), (KeyCode.RightArrow, "rightArrow"),
                 (KeyCode.LeftAlt, "leftAlt"), (KeyCode.RightAlt, "rightAlt"), (KeyCode.LeftShift, "leftShift"), (KeyCode.RightShift, "rightShift"), (KeyCode.LeftControl, "leftCtrl"), (KeyCode.RightControl, "rightCtrl") };
             for (int i = 0; i < 26; i++) t.Add((KeyCode.A + i, ((char)('a' + i)).ToString()));
             for (int i = 0; i < 10; i++) t.Add((KeyCode.Alpha0 + i, "digit" + i));
             for (int i = 0; i < 12; i++) t.Add((KeyCode.F1 + i, "f" + (i + 1)));
             foreach (var (k, n) in t) keys[k] = Add<KeyControl>(n);
-            float Or(float[] s, KeyCode a, KeyCode b) => Math.Max(s[keys[a].slot], s[keys[b].slot]);
-            altKey = Derived(this, "alt", s => Or(s, KeyCode.LeftAlt, KeyCode.RightAlt)); shiftKey = Derived(this, "shift", s => Or(s, KeyCode.LeftShift, KeyCode.RightShift));
-            ctrlKey = Derived(this, "ctrl", s => Or(s, KeyCode.LeftControl, KeyCode.RightControl));
         }
-        public ButtonControl altKey { get; } public ButtonControl shiftKey { get; } public ButtonControl ctrlKey { get; }
         public KeyControl aKey => keys[KeyCode.A]; public KeyControl dKey => keys[KeyCode.D]; public KeyControl sKey => keys[KeyCode.S]; public KeyControl pKey => keys[KeyCode.P]; public KeyControl rKey => keys[KeyCode.R];
         public KeyControl upArrowKey => keys[KeyCode.UpArrow]; public KeyControl downArrowKey => keys[KeyCode.DownArrow]; public KeyControl leftArrowKey => keys[KeyCode.LeftArrow]; public KeyControl rightArrowKey => keys[KeyCode.RightArrow];
-        public KeyControl enterKey => keys[KeyCode.Return]; public KeyControl numpadEnterKey => keys[KeyCode.KeypadEnter]; public KeyControl escapeKey => keys[KeyCode.Escape]; public KeyControl spaceKey => keys[KeyCode.Space];
+        public KeyControl enterKey => keys[KeyCode.Return]; public KeyControl numpadEnterKey => keys[KeyCode.KeypadEnter]; public KeyControl escapeKey => keys[KeyCode.Escape];
         public KeyControl leftAltKey => keys[KeyCode.LeftAlt]; public KeyControl rightAltKey => keys[KeyCode.RightAlt];
-        public KeyControl f1Key => keys[KeyCode.F1]; public KeyControl f2Key => keys[KeyCode.F2]; public KeyControl f3Key => keys[KeyCode.F3]; public KeyControl f4Key => keys[KeyCode.F4]; public KeyControl f5Key => keys[KeyCode.F5]; public KeyControl f6Key => keys[KeyCode.F6];
+        public KeyControl f1Key => keys[KeyCode.F1]; public KeyControl f2Key => keys[KeyCode.F2]; public KeyControl f4Key => keys[KeyCode.F4]; public KeyControl f5Key => keys[KeyCode.F5]; public KeyControl f6Key => keys[KeyCode.F6];
     }
 
-    public abstract class Pointer : InputDevice { internal Pointer(string n) : base(n, n, n, default) { } }
-    public class Mouse : Pointer
+    public class Mouse : InputDevice
     {
-        public static Mouse current => InputFeed.mouse != null && InputFeed.mouse.added ? InputFeed.mouse : null;
         public Vector2Control position { get; } public ButtonControl leftButton { get; } public ButtonControl rightButton { get; } public ButtonControl middleButton { get; }
-        internal Mouse() : base("Mouse") { position = Add<Vector2Control>("position", 2); leftButton = Add<ButtonControl>("leftButton"); rightButton = Add<ButtonControl>("rightButton"); middleButton = Add<ButtonControl>("middleButton"); }
+        internal Mouse() : base("Mouse", "Mouse", "Mouse", default) { position = Add<Vector2Control>("position", 2); leftButton = Add<ButtonControl>("leftButton"); rightButton = Add<ButtonControl>("rightButton"); middleButton = Add<ButtonControl>("middleButton"); }
     }
-    public class Pen : Pointer { internal Pen() : base("Pen") { } }
-    public class Touchscreen : Pointer { internal Touchscreen() : base("Touchscreen") { } }
+    public class Pen : InputDevice { internal Pen() : base("Pen", "Pen", "Pen", default) { } }
+    public class Touchscreen : InputDevice { internal Touchscreen() : base("Touchscreen", "Touchscreen", "Touchscreen", default) { } }
 
     /// <summary>A generic USB HID joystick: buttons "button1".."button12" and a "stick".</summary>
     public class Joystick : InputDevice
     {
-        public static Joystick current => InputFeed.joy != null && InputFeed.joy.added ? InputFeed.joy : null;
-        public StickControl stick { get; }
         internal Joystick() : base("USBJoystick", "HID::Generic USB Joystick", "USB Joystick",
             new InputDeviceDescription { interfaceName = "HID", manufacturer = "Generic", product = "USB Joystick", capabilities = "{\"vendorId\":121,\"productId\":6,\"usage\":4,\"usagePage\":1}" })
-        { for (int i = 1; i <= 12; i++) Add<ButtonControl>("button" + i); stick = Stick("stick"); }
+        { for (int i = 1; i <= 12; i++) Add<ButtonControl>("button" + i); Stick("stick"); }
     }
 }
 
@@ -158,15 +148,14 @@ namespace UnityEngine.InputSystem.Controls
     public class AxisControl : InputControl<float> { internal Func<float[], float> calc; internal override float Read(float[] s) => calc != null ? calc(s) : s[slot]; }
     public class ButtonControl : AxisControl
     {
-        internal int pressFrame = -1, releaseFrame = -1;
+        internal int pressFrame = -1;
         internal bool Pressed(float[] s) => Read(s) >= .5f;
         public bool isPressed => Pressed(dev.state);
         public bool wasPressedThisFrame => pressFrame == InputFeed.frame;
-        public bool wasReleasedThisFrame => releaseFrame == InputFeed.frame;
     }
     public class KeyControl : ButtonControl { }
     public class Vector2Control : InputControl<Vector2> { internal override Vector2 Read(float[] s) => new Vector2(s[slot], s[slot + 1]); }
-    public class StickControl : Vector2Control { public ButtonControl up { get; internal set; } public ButtonControl down { get; internal set; } public ButtonControl left { get; internal set; } public ButtonControl right { get; internal set; } }
+    public class StickControl : Vector2Control { }
     public class DpadControl : Vector2Control
     {
         public ButtonControl up { get; internal set; } public ButtonControl down { get; internal set; } public ButtonControl left { get; internal set; } public ButtonControl right { get; internal set; }
@@ -188,7 +177,6 @@ namespace UnityEngine.InputSystem.LowLevel
         internal readonly InputDevice device; internal readonly float[] state; readonly int type;
         internal InputEventPtr(InputDevice d, float[] s) { device = d; state = s; type = StateEvent.Type; }
         public bool valid => device != null;
-        public int deviceId => device?.deviceId ?? 0;
         public bool IsA<TOtherEvent>() where TOtherEvent : struct, IInputEventTypeInfo => valid && default(TOtherEvent).typeStatic == type;
     }
 }

@@ -6,8 +6,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum PrimitiveType { Cylinder = 2, Cube = 3, Quad = 5 }
+    public enum FindObjectsSortMode { None }
     public enum FindObjectsInactive { Exclude, Include }
 
     public class Object
@@ -17,13 +17,11 @@ namespace UnityEngine
         internal bool destroyed;
         string objectName = "";
         public virtual string name { get => objectName; set => objectName = value; }
-        public int GetInstanceID() => id;
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
         public static bool operator ==(Object a, Object b) { bool x = a, y = b; return x || y ? ReferenceEquals(a, b) : true; }
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => o is Object other ? this == other : o is null && !this;
         public override int GetHashCode() => id;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
         public static void Destroy(Object o) { if (o) EngineLoop.pending.Add(o); }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object =>
@@ -36,9 +34,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new();
         bool active = true;
         public int layer;
-        public string tag = "Untagged";
         public Transform transform { get; internal set; }
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -47,15 +43,13 @@ namespace UnityEngine
             foreach (Type t in components) if (t != typeof(RectTransform) && t != typeof(Transform)) AddComponent(t);
         }
         void Attach(Component c) { c.gameObject = this; components.Add(c); EngineLoop.components.Add(c); }
-        public GameObject gameObject => this;
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { if (active != value) EngineLoop.Transition(this, () => active = value); }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
             if (type == typeof(RectTransform)) { if (transform is not RectTransform) ReplaceTransform(new RectTransform()); return transform; }
-            if ((typeof(UI.Graphic).IsAssignableFrom(type) || type == typeof(Canvas)) && transform is not RectTransform) ReplaceTransform(new RectTransform());
+            if (typeof(UI.Graphic).IsAssignableFrom(type) && transform is not RectTransform) ReplaceTransform(new RectTransform());
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             if (c is MonoBehaviour b && activeInHierarchy) EngineLoop.Awaken(b);
@@ -69,20 +63,9 @@ namespace UnityEngine
         }
         public T GetComponent<T>() => (T)(object)components.FirstOrDefault(c => c is T && c);
         public T[] GetComponents<T>() => components.Where(c => c).OfType<T>().ToArray();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var g = new GameObject(type.ToString());
-            var mesh = new Mesh { name = type.ToString() };
-            if (type == PrimitiveType.Quad)
-            {
-                mesh.vertices = new[] { new Vector3(-.5f, -.5f, 0), new Vector3(.5f, -.5f, 0), new Vector3(-.5f, .5f, 0), new Vector3(.5f, .5f, 0) };
-                mesh.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) };
-                mesh.triangles = new[] { 0, 3, 1, 3, 0, 2 };
-                mesh.normals = Enumerable.Repeat(Vector3.back, 4).ToArray();
-                mesh.RecalculateBounds();
-            }
-            g.AddComponent<MeshFilter>().sharedMesh = mesh;
             g.AddComponent<MeshRenderer>().sharedMaterial = Material.Default;
             g.AddComponent<Collider>();
             return g;
@@ -94,9 +77,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInParent<T>() { for (Transform t = transform; t is not null; t = t.parent) { T c = t.gameObject.GetComponent<T>(); if (c != null) return c; } return default; }
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -122,32 +103,22 @@ namespace UnityEngine
             if (parentTransform is not null) parentTransform.children[parentTransform.children.IndexOf(o)] = this;
         }
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public Transform root => parentTransform is null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public Vector3 localPosition { get => lp; set => lp = value; }
-        public Quaternion localRotation { get => lr; set => lr = value; }
         public Vector3 localScale { get => ls; set => ls = value; }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
         public Vector3 position { get => parentTransform is null ? lp : parentTransform.TransformPoint(lp); set => lp = parentTransform is null ? value : parentTransform.InverseTransformPoint(value); }
         public Quaternion rotation { get => parentTransform is null ? lr : parentTransform.rotation * lr; set => lr = parentTransform is null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentTransform is null ? ls : Vector3.Scale(parentTransform.lossyScale, ls);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 TransformPoint(Vector3 p) { Vector3 v = lp + lr * Vector3.Scale(ls, p); return parentTransform is null ? v : parentTransform.TransformPoint(v); }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 v = Quaternion.Inverse(lr) * ((parentTransform is null ? p : parentTransform.InverseTransformPoint(p)) - lp);
             return new(ls.x != 0 ? v.x / ls.x : 0, ls.y != 0 ? v.y / ls.y : 0, ls.z != 0 ? v.z / ls.z : 0);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void LookAt(Vector3 target) { Vector3 d = target - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d); }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, parentTransform)) return;
@@ -159,8 +130,6 @@ namespace UnityEngine
             ls = new(ps.x != 0 ? scale.x / ps.x : 0, ps.y != 0 ? scale.y / ps.y : 0, ps.z != 0 ? scale.z / ps.z : 0);
         }
         public void SetAsFirstSibling() { if (parentTransform is null) return; parentTransform.children.Remove(this); parentTransform.children.Insert(0, this); }
-        public void SetAsLastSibling() { if (parentTransform is null) return; parentTransform.children.Remove(this); parentTransform.children.Add(this); }
-        public int GetSiblingIndex() => parentTransform is null ? 0 : parentTransform.children.IndexOf(this);
         public Transform Find(string path)
         {
             Transform t = this;
@@ -192,9 +161,6 @@ namespace UnityEngine
     {
         internal bool awake, started;
         internal int guiDepth;
-        public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() { foreach (Coroutine c in EngineLoop.routines) if (c.owner == this) c.done = true; }
     }
 
     public sealed class Coroutine
@@ -202,12 +168,9 @@ namespace UnityEngine
         internal MonoBehaviour owner; internal IEnumerator routine; internal object wait; internal bool done; internal int frame;
     }
 
-    public abstract class CustomYieldInstruction : IEnumerator
+    public abstract class CustomYieldInstruction
     {
         public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
     }
 
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction

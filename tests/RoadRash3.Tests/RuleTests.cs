@@ -510,3 +510,21 @@ public class ControllerInputRules
         Assert.False(input.Disconnected);
     }
 }
+
+public class HapticsRules
+{
+    [Fact] // a pulse runs the pad's motors for its duration; vibration off (not allowed) stops them at once
+    public void PulseLastsItsDurationAndStopsWhenNotAllowed()
+    {
+        EngineLoop.Reset(); var haptics = new RashHaptics();
+        InputFeed.Pad("buttonSouth", 0); EngineLoop.Frame(); var pad = UnityEngine.InputSystem.Gamepad.current;
+        haptics.Pulse(.4f, .9f, .2f); haptics.Step(pad, .1f, true);
+        Assert.Equal((.4f, .9f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
+        haptics.Step(pad, .15f, true);
+        Assert.Equal((0f, 0f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
+        haptics.Pulse(1, 1, .3f); haptics.Step(pad, .01f, false);
+        Assert.Equal((0f, 0f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
+        haptics.Step(pad, .01f, true);
+        Assert.Equal(0f, pad.lowFrequencyMotorSpeed);
+    }
+}
