@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
 
 // Runs the game: creates every object of the scripts and joins them, screen by screen,
 // from the title through the menus, the races and their endings.
