@@ -171,7 +171,8 @@ public sealed partial class RashPrototype {
         traffic.PlanAvoidance(race);
         race.Step(dt, distance, lane, speed, RashCourse.Curvature);
         if (race.State != running && race.State != RashRaceState.Phase.Countdown) { race.StepFinishedRiders(dt); race.StepTerminalFall(dt); }
-        police.Step(dt, race, speed, traffic.Cars);
+        bool policeOut = !police.Active; police.Step(dt, race, speed, traffic.Cars);
+        if (policeOut && police.Active) { policeDistance = police.Rider.Distance; policeLane = police.Rider.Lane; }
         traffic.Step(dt, race.PlayerDistance); cross.Step(dt, race.PlayerDistance, speed); actors.Step(dt, race.PlayerDistance);
         for (int i = 0; i < rivals.Length; i++) { var r = race.Rivals[i]; crests[i + 1].Step(dt, rivalDistance[i], r.Distance, r.Speed, r.Down == 0); jumps[i] = crests[i + 1].Airborne ? 1 : 0; }
         crests[rivals.Length + 1].Step(dt, policeDistance, police.Rider.Distance, police.Rider.Speed, police.Active && police.Rider.Down == 0);
@@ -222,7 +223,7 @@ public sealed partial class RashPrototype {
             }
         }
         foreach (var a in actors.Actors) {
-            if (riding && !airborne && actors.Hit(a, oldD, oldL, distance, lane)) { audio.Person(a); if (a.Type == RashRoadActors.Kind.LargeAnimal && race.CrashPlayer(speed, distance, lane)) Crashed(); }
+            if (riding && !airborne && a.Down <= 0 && actors.Hit(a, oldD, oldL, distance, lane)) { audio.Person(a); if (a.Type == RashRoadActors.Kind.LargeAnimal && race.CrashPlayer(speed, distance, lane)) Crashed(); }
             foreach (var car in traffic.Cars) if (actors.VehicleHit(a, car.PreviousDistance, car.Lane, car.Distance, car.Lane, RashTraffic.VehicleWidth * .5f)) audio.Person(a);
         }
         for (int i = 0; i < rivals.Length; i++) {
@@ -277,7 +278,7 @@ public sealed partial class RashPrototype {
         for (int i = 0; i < rivals.Length; i++) Rider(rivals[i], race.Rivals[i], recoveries[i + 1], crests[i + 1].Height, dt);
         policeRoot.gameObject.SetActive(police.Active);
         if (police.Active) { Rider(policeRoot, police.Rider, recoveries[rivals.Length + 1], crests[rivals.Length + 1].Height, dt); policeRoot.GetComponentInChildren<RashRiderAnimation>()?.SetPoliceReaction(police.Rider.Reaction); }
-        for (int i = 0; i < cars.Count; i++) Place(cars[i], new Vector2(traffic.Cars[i].Lane, traffic.Cars[i].Distance), 0, traffic.Cars[i].Speed < 0 ? 180 : 0);
+        for (int i = 0; i < cars.Count; i++) Place(cars[i], new Vector2(traffic.Cars[i].Lane, traffic.Cars[i].Distance), 0, traffic.Cars[i].FacingSpeed < 0 ? 180 : 0);
         for (int i = 0; i < crossCars.Count; i++) {
             var car = cross.Cars[i]; crossCars[i].gameObject.SetActive(car.Active);
             crossCars[i].position = RashCourse.Point(car.Distance, car.Lane); crossCars[i].rotation = Quaternion.Euler(0, RashCourse.Heading(car.Distance) + 90 * car.Direction, 0);

@@ -33,14 +33,14 @@ public sealed partial class RashPrototype : MonoBehaviour {
 
     void Update() {
         float dt = Time.deltaTime;
-        bool menu = screen != Mode.Racing && screen != Mode.Finish;
+        bool menu = screen != Mode.Racing && screen != Mode.Finish, setup = input.SetupActive;
         input.Poll(menu, menu);
         menus.SetPrompts(input.Prompts);
         RashDisplay.FullscreenShortcut();
         if (!input.SetupActive && input.Down(KeyCode.F5)) input.BeginSetup();
         titleIntro.SetPaused(input.SetupActive);
         if (input.SetupActive) menuTexture = menus.ControllerSetup(input.SetupPhase, input.SetupPrompt, input.DeviceName);
-        else if (menu) Menus(dt);
+        else if (menu) { if (!setup) Menus(dt); }
         else if (Paused()) audio.StopActions();
         else if (screen == Mode.Racing) Race(dt);
         else Finish(dt);
@@ -92,6 +92,7 @@ public sealed partial class RashPrototype : MonoBehaviour {
             break;
         case Mode.Shop:
             if (shop.Input(garage, h, v, select, back)) screen = Mode.Menu;
+            if (shop.Purchased) WriteSave();
             menuTexture = menus.Shop(garage, shop, profile.name);
             break;
         case Mode.Options:
@@ -190,8 +191,8 @@ public sealed partial class RashPrototype : MonoBehaviour {
         progress.Restore(s.qualifications, s.adviserGrudge, s.completedScenes); profile = s.player; profile.Save(Persist); Recolour();
     }
     void Recolour() {
-        var pixels = player ? player.GetComponentInChildren<RashRiderPixels>() : null; if (!pixels) return;
-        if (profile.bikeColor == 0 && profile.riderColor == 0) pixels.ClearAppearance();
-        else pixels.SetAppearance(RashRiderAppearance.ForPlayer(profile.bikeColor, profile.riderColor));
+        if (player) foreach (var pixels in player.GetComponentsInChildren<RashRiderPixels>(true))
+            if (profile.bikeColor == 0 && profile.riderColor == 0) pixels.ClearAppearance();
+            else pixels.SetAppearance(RashRiderAppearance.ForPlayer(profile.bikeColor, profile.riderColor));
     }
 }
