@@ -1,9 +1,10 @@
+using System;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
 
 // Boots the game as the player does (PlayerHost), feeds input lines, and reads RashPrototype's state.
-sealed class Game {
+sealed class Game : IDisposable {
     public readonly RashPrototype Prototype; public readonly string Prefs = Path.GetTempFileName();
     public Game(RashSaveGame.Snapshot save = null) {
         File.Delete(Prefs); Prototype = PlayerHost.Boot(Prefs);
@@ -11,12 +12,19 @@ sealed class Game {
     }
     // Runs frames up to `seconds` from boot, feeding the lines ("<t> key tap Return", ...) on the way.
     public Game Run(double seconds, params string[] lines) { PlayerHost.Run(PlayerHost.Script(lines), seconds); return this; }
-    // Holds gas and keeps to the centre line with the arrows, as a player watching the road would.
-    public Game Ride(double seconds) {
-        InputFeed.Key(KeyCode.S, true);
-        for (float lane; Now < seconds && EngineLoop.QuitCode == null; EngineLoop.Frame()) { lane = Get<float>("lane"); InputFeed.Key(KeyCode.LeftArrow, lane > .3f); InputFeed.Key(KeyCode.RightArrow, lane < -.3f); }
-        InputFeed.Key(KeyCode.S, false); return this;
+    // Runs frames until `done` or `seconds` from boot. Riding holds gas and keeps to the centre line with the arrows, as a player watching the road would.
+    public Game Until(double seconds, Func<bool> done, bool ride = false) {
+        if (ride) InputFeed.Key(KeyCode.S, true);
+        for (float lane; Now < seconds && EngineLoop.QuitCode == null && !done(); EngineLoop.Frame()) if (ride) { lane = Get<float>("lane"); InputFeed.Key(KeyCode.LeftArrow, lane > .3f); InputFeed.Key(KeyCode.RightArrow, lane < -.3f); }
+        if (ride) { InputFeed.Key(KeyCode.S, false); InputFeed.Key(KeyCode.LeftArrow, false); InputFeed.Key(KeyCode.RightArrow, false); }
+        return this;
     }
+    public Game Ride(double seconds, Func<bool> done = null) => Until(seconds, done ?? (() => false), true);
+    // Stands a traffic car a few lengths ahead in the player's lane.
+    public Game CarAhead() {
+        var car = Get<RashTraffic>("traffic").Cars[0]; car.Distance = car.PreviousDistance = Race.PlayerDistance + 30; car.Lane = Get<float>("lane"); car.Speed = 0; return this;
+    }
+    public void Dispose() => File.Delete(Prefs);
     public double Now => Time.frameCount * (double)EngineLoop.FrameTime;
     public string At(double offset, string line) => (Now + offset).ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + line;
     public T Get<T>(string name) => (T)typeof(RashPrototype).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Prototype);

@@ -1,13 +1,15 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 // Each job of the game, run through RashPrototype as the player boots it.
 public class JobTests {
     [Fact] public void OpeningSkipsTheTitleThenNewGameReachesTheMenuAndWritesTheSaveSlot() {
-        var game = new Game().Run(1.2, "1.0 key tap Return");
+        using var game = new Game().Run(1.2, "1.0 key tap Return");
         Assert.Equal("Opening", game.Screen); Assert.True(game.Get<RashTitleIntro>("titleIntro").MenuReady);
         game.Run(2, "1.5 key tap Return");
         Assert.Equal("Menu", game.Screen);
@@ -18,7 +20,7 @@ public class JobTests {
 
     [Fact] public void ContinueChosenWithTheMouseRestoresTheSaveSlot() {
         var saved = Game.Save(3, 2, 5000, 4); saved.weapon = (int)RashWeapon.Chain; saved.player.name = "ZED"; saved.adviserGrudge = 2;
-        var game = new Game(saved);
+        using var game = new Game(saved);
         var hit = RashMenuGraphics.OpeningHitRect(1, true, RashMenuGraphics.Destination(Screen.width, Screen.height));
         game.Run(6, $"5.5 click {hit.center.x} {hit.center.y}");
         Assert.Equal("Menu", game.Screen);
@@ -28,7 +30,7 @@ public class JobTests {
     }
 
     [Fact] public void HoldingGasEndsTheCountdownAndRacesPastRivals() {
-        var game = new Game().StartRace();
+        using var game = new Game().StartRace();
         Assert.Equal("Racing", game.Screen); Assert.Equal(RashRaceState.Phase.Countdown, game.Race.State);
         game.Run(16, "6.1 key down S", "9.5 key tap D", "10 key tap D", "10.5 key tap D", "11 key tap D");
         Assert.Equal(RashRaceState.Phase.Running, game.Race.State);
@@ -38,11 +40,14 @@ public class JobTests {
         Assert.True(game.Get<float>("lane") > 7); Assert.InRange(game.Get<float>("speed"), RashOffRoad.SpeedFloor - .01f, 40);
     }
 
-    [Fact] public void ACrashThrowsThePlayerWhoWalksBackToTheBike() {
-        var game = new Game().StartRace().Run(9.5, "6.1 key down S");
-        Assert.True(game.Race.CrashPlayer(40));
+    [Fact] public void ACarStandingInTheLaneThrowsThePlayerWhoWalksBackToTheBike() {
+        using var game = new Game().StartRace(); var crossing = game.Get<RashCrossTraffic>("cross").Cars[0]; var oncoming = game.Get<RashTraffic>("traffic").Cars[1];
+        game.Ride(30, () => crossing.Lane > -13);
+        oncoming.Distance = oncoming.PreviousDistance = crossing.Distance + 3; game.Ride(game.Now + .5);
+        Assert.True(oncoming.Wrecked); Assert.Equal(180, Mathf.Abs(Mathf.DeltaAngle(RashCourse.Heading(oncoming.Distance), game.Get<List<Transform>>("cars")[1].eulerAngles.y)), 1);
+        game.CarAhead().Ride(game.Now + 3, () => game.Race.PlayerRecovery != RashRaceState.Recovery.Riding);
         Assert.Equal(RashRaceState.Recovery.Thrown, game.Race.PlayerRecovery);
-        game.Run(game.Now + 2.9, game.At(0, "key up S"));
+        game.Run(game.Now + 2.9);
         Assert.Equal(RashRaceState.Recovery.Running, game.Race.PlayerRecovery);
         float foot = game.Race.FootPosition.y;
         game.Run(game.Now + 1, game.At(0, "key down UpArrow"), game.At(.9, "key up UpArrow"));
@@ -53,21 +58,26 @@ public class JobTests {
     }
 
     [Fact] public void ARaceRunToTheFinishPaysThePrizeCountsTheRaceAndSavesAContinue() {
-        var game = new Game().StartRace().Ride(100).Run(110);
-        Assert.Equal(RashRaceState.Phase.Finished, game.Race.State); Assert.Equal("Results", game.Screen);
+        using var game = new Game().StartRace(); var animal = game.Get<RashRoadActors>("actors").Actors.Find(a => a.Type == RashRoadActors.Kind.SmallAnimal);
+        animal.Lane = animal.PreviousLane = 0; game.Ride(100).Run(110);
+        Assert.Equal(RashRaceState.Phase.Finished, game.Race.State); Assert.Equal("Results", game.Screen); Assert.Equal(1, game.Get<RashAudio>("audio").Count(37));
         int place = game.Race.Place, cash = 1000 + RashBikeCatalog.Prize(place, 1);
         Assert.Equal(cash, game.Garage.Cash); Assert.Equal("PRIZE", game.Get<RashGarage.Receipt>("receipt").Label);
         Assert.Equal(place <= 3, game.Get<RashCampaignProgress>("progress").Qualified(1, 0));
         game.Run(game.Now + 1, game.At(.5, "key tap Return"));
-        Assert.Equal("Menu", game.Screen);
-        var next = new Game(); File.Copy(game.Prefs, next.Prefs, true); PlayerPrefs.Load();
+        Assert.Equal(("Menu", 1), (game.Screen, game.Get<int>("country")));
+        using var next = new Game(); File.Copy(game.Prefs, next.Prefs, true); PlayerPrefs.Load();
         next.Run(6, "5.2 key tap DownArrow", "5.5 key tap Return");
         Assert.Equal(cash, next.Garage.Cash); Assert.Equal(1, next.Get<RashPlayerProfile>("profile").stats.racesCompleted);
     }
 
-    [Fact] public void ABustFinesAndADestroyedBikePaysRepairs() {
-        var game = new Game().StartRace().Run(9.5, "6.1 key down S");
-        game.Race.BustPlayer(); game.Run(game.Now + 4.5);
+    [Fact] public void AStoppedRiderIsBustedByTheOfficerWhoArrivesRidingAndADestroyedBikePaysRepairs() {
+        using var game = new Game().StartRace().Run(13, "6.1 key down S", "12.4 key up S", "12.4 key down A"); var police = game.Get<RashPolice>("police");
+        game.Until(70, () => police.Active);
+        Assert.Equal((true, 0f), (police.Active, police.Rider.Down));
+        game.Until(70, () => game.Race.State != RashRaceState.Phase.Running);
+        Assert.Equal(("BUSTED", 0), (game.Race.GameOverReason, police.Rider.Falls));
+        game.Run(game.Now + 4.5, game.At(0, "key up A"));
         Assert.Equal("Finish", game.Screen); Assert.Equal(RashFinishScene.Outcome.Arrest, game.Get<RashFinishScene>("finishScene").Category);
         Assert.Equal(800, game.Garage.Cash); Assert.Equal(1, game.Get<RashPlayerProfile>("profile").stats.busted);
         game.Run(game.Now + 2, game.At(.5, "key tap Return"), game.At(1, "key tap Return"), game.At(1.5, "key tap Return"));
@@ -82,7 +92,7 @@ public class JobTests {
 
     [Fact] public void ResultsOfACompletedLevelShowTheClearSceneAndMoveToTheNextLevel() {
         var qualified = new int[35]; foreach (int c in RashCampaignRules.Get(1).countries) qualified[c] = 1;
-        var game = new Game(Game.Save(qualifications: qualified)).Run(6.5, "5.2 key tap DownArrow", "5.5 key tap Return", "5.8 key tap Return", "6.1 key tap Return").Run(10);
+        using var game = new Game(Game.Save(qualifications: qualified)).Run(6.5, "5.2 key tap DownArrow", "5.5 key tap Return", "5.8 key tap Return", "6.1 key tap Return").Run(10);
         game.Race.BustPlayer(); game.Run(game.Now + 4.5, game.At(4.3, "key tap Return"));
         Assert.Equal("Results", game.Screen);
         game.Run(game.Now + 1, game.At(.5, "key tap Return"));
@@ -93,35 +103,66 @@ public class JobTests {
     }
 
     [Fact] public void ABikeBoughtInTheShopRidesTheNextRaceWithItsNitro() {
-        var game = new Game(Game.Save(cash: 20000)).Run(6, "5.2 key tap DownArrow", "5.5 key tap Return");
+        using var game = new Game(Game.Save(cash: 20000)).Run(6, "5.2 key tap DownArrow", "5.5 key tap Return");
         game.Run(game.Now + 6, game.At(.1, "key tap RightArrow"), game.At(.4, "key tap Return"), game.At(.7, "key tap RightArrow"), game.At(1, "key tap RightArrow"),
             game.At(1.3, "key tap Return"), game.At(1.6, "key tap Return"), game.At(1.9, "key tap RightArrow"), game.At(2.2, "key tap Return"), game.At(2.5, "key tap Escape"), game.At(2.8, "key tap Escape"));
         Assert.Equal("Menu", game.Screen); Assert.Equal(10, game.Garage.OwnedBike);
-        Assert.Contains("\"bike\":10", PlayerPrefs.GetString(RashGarage.SaveKey));
-        game.Run(game.Now + 1, game.At(.1, "key tap LeftArrow"), game.At(.4, "key tap Return"), game.At(.7, "key tap Return"));
-        Assert.Equal(RashBikeCatalog.Get(10).nitro, game.Get<RashNitro>("nitro").Charges);
+        using var next = new Game(); File.Copy(game.Prefs, next.Prefs, true); PlayerPrefs.Load();
+        next.Run(6, "5.2 key tap DownArrow", "5.5 key tap Return");
+        Assert.Equal((10, 20000 + RashBikeCatalog.Get(0).price / 2 - RashBikeCatalog.Get(10).price), (next.Garage.OwnedBike, next.Garage.Cash));
+        next.Run(7, "6.3 key tap Return", "6.6 key tap Return").Ride(30, () => next.Get<float>("speed") > RashBikeCatalog.Build(0, 0).MaxSpeed);
+        var nitro = next.Get<RashNitro>("nitro"); Assert.Equal(RashBikeCatalog.Get(10).nitro, nitro.Charges);
+        Assert.True(next.Get<float>("speed") > RashBikeCatalog.Build(0, 0).MaxSpeed);
+        next.Run(next.Now + 3, next.At(.1, "key tap S"), next.At(.3, "key down S"));
+        Assert.Equal(RashBikeCatalog.Get(10).nitro - 1, nitro.Charges); Assert.True(next.Get<float>("speed") > next.Garage.Stats.MaxSpeed);
+    }
+
+    [Fact] public void WithTheUnlimitedMoneyCheatAPurchaseLeavesTheCash() {
+        using var game = new Game(Game.Save(cash: 20000)).Run(6, "5.2 key tap DownArrow", "5.5 key tap Return");
+        string[] keys = { "DownArrow", "Return", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "Return", "Return", "Escape", "Escape",
+            "UpArrow", "RightArrow", "Return", "RightArrow", "RightArrow", "Return", "Return", "RightArrow", "Return" };
+        game.Run(game.Now + 8, keys.Select((k, i) => game.At(.1 + i * .3, "key tap " + k)).ToArray());
+        Assert.Equal((10, 20000), (game.Garage.OwnedBike, game.Garage.Export().cash));
+    }
+
+    [Fact] public void ACrashPulsesThePadUnlessVibrationIsTurnedOffInOptions() {
+        using var game = new Game().Run(1, "0.5 pad leftStick 0 0").StartRace().Ride(10);
+        game.CarAhead().Ride(15, () => game.Race.PlayerRecovery != RashRaceState.Recovery.Riding);
+        Assert.Equal((1f, 1f), (Gamepad.current.lowFrequencyMotorSpeed, Gamepad.current.highFrequencyMotorSpeed));
+        string[] keys = { "Return", "DownArrow", "DownArrow", "A", "DownArrow", "Return", "UpArrow", "UpArrow", "Return", "Escape", "UpArrow", "Return", "Return" };
+        game.Run(game.Now + 5, keys.Select((k, i) => game.At(.1 + i * .3, "key tap " + k)).ToArray());
+        Assert.True(game.Get<RashPlayerProfile>("profile").vibrationDisabled);
+        game.Ride(game.Now + 4).CarAhead().Ride(game.Now + 3, () => game.Race.PlayerRecovery != RashRaceState.Recovery.Riding);
+        Assert.Equal(RashRaceState.Recovery.Thrown, game.Race.PlayerRecovery); Assert.Equal(0f, Gamepad.current.lowFrequencyMotorSpeed);
     }
 
     [Fact] public void OptionsSaveTheNameAndColoursAndRecolourThePlayer() {
-        var game = new Game().Run(6, "5.2 key tap Return", "5.5 key tap DownArrow");
+        using var game = new Game().Run(6, "5.2 key tap Return", "5.5 key tap DownArrow");
         game.Run(game.Now + 4, game.At(.1, "key tap Return"), game.At(.4, "key tap Return"), game.At(.7, "key tap UpArrow"), game.At(1, "key tap Return"),
-            game.At(1.3, "key tap DownArrow"), game.At(1.6, "key tap DownArrow"), game.At(1.9, "key tap Return"), game.At(2.2, "key tap RightArrow"), game.At(2.5, "key tap Return"), game.At(2.8, "key tap Escape"));
+            game.At(1.3, "key tap DownArrow"), game.At(1.6, "key tap DownArrow"), game.At(1.9, "key tap Return"), game.At(2.2, "key tap RightArrow"), game.At(2.5, "key tap Return"),
+            game.At(2.8, "key tap DownArrow"), game.At(3.1, "key tap DownArrow"), game.At(3.4, "key tap Return"), game.At(3.7, "key tap Escape"));
+        Assert.Equal(("Options", false), (game.Screen, game.Get<RashControllerInput>("input").SetupActive));
+        game.Run(game.Now + 1, game.At(.1, "key tap Escape"));
         Assert.Equal("Menu", game.Screen);
         var saved = JsonUtility.FromJson<RashPlayerProfile>(PlayerPrefs.GetString(RashPlayerProfile.AutoKey));
         Assert.Equal("QLAYER A", saved.name); Assert.Equal(1, saved.riderColor);
-        Assert.True(game.Get<Transform>("player").GetComponentInChildren<RashRiderPixels>().HasCustomAppearance);
+        var pixels = game.Get<Transform>("player").GetComponentsInChildren<RashRiderPixels>(true);
+        Assert.True(pixels.Length > 1); Assert.All(pixels, p => Assert.True(p.HasCustomAppearance));
     }
 
-    [Fact] public void TheCheatLevelSelectSetsTheNextRace() {
-        var game = new Game().Run(6, "5.2 key tap Return", "5.5 key tap DownArrow");
+    [Fact] public void TheCheatLevelSelectSetsTheNextRaceAndItsCourse() {
+        using var game = new Game().StartRace().Run(8, "7.2 key tap Return", "7.4 key tap DownArrow", "7.6 key tap DownArrow", "7.8 key tap A");
+        game.Run(9, "8.5 key tap DownArrow");
         string[] keys = { "Return", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "Return", "DownArrow", "Return", "RightArrow", "UpArrow", "Return", "Escape", "Escape", "UpArrow", "Return", "Return" };
         game.Run(game.Now + 6, keys.Select((k, i) => game.At(.1 + i * .3, "key tap " + k)).ToArray());
         Assert.Equal("Racing", game.Screen);
         Assert.Equal(1, RashCourse.CountryIndex); Assert.Equal(2, RashCourse.Level); Assert.Equal(2, game.Race.StageLevel);
+        Assert.Equal(RashCourse.Data.roadActors.Select(a => RashCourse.Distance(a.nativeDistance)).Append(RashRaceState.StartDistance + 6).Append(RashCourse.FinishDistance),
+            game.Get<RashRoadActors>("actors").Actors.Select(a => a.StartDistance));
     }
 
     [Fact] public void PauseStopsTheRaceAndQuitRaceReturnsToTheMenu() {
-        var game = new Game().StartRace().Run(10, "6.1 key down S", "9.5 key tap Return");
+        using var game = new Game().StartRace().Run(10, "6.1 key down S", "9.5 key tap Return");
         Assert.True(game.Get<bool>("paused"));
         float elapsed = game.Race.Elapsed; game.Run(game.Now + 1, game.At(.2, "key tap F1"), game.At(.5, "key tap F1"));
         Assert.Equal(elapsed, game.Race.Elapsed); Assert.False(game.Get<bool>("pauseControls"));
@@ -130,7 +171,7 @@ public class JobTests {
     }
 
     [Fact] public void AUsbPadPressedOnAMenuIsSetUpSavedAndThenSelects() {
-        var game = new Game().Run(6, "5.2 key tap Return", "5.5 joy tap button3");
+        using var game = new Game().Run(6, "5.2 key tap Return", "5.5 joy tap button3");
         Assert.True(game.Get<RashControllerInput>("input").SetupActive);
         game.Run(game.Now + 6, game.At(.3, "joy tap button3"), game.At(.6, "joy tap button2"), game.At(.9, "joy tap button1"), game.At(1.2, "joy tap button8"),
             game.At(1.5, "joy stick 1 0"), game.At(1.8, "joy stick 0 0"), game.At(2.1, "joy stick 0 -1"), game.At(2.4, "joy stick 0 0"), game.At(3, "joy tap button3"));
@@ -142,7 +183,7 @@ public class JobTests {
     [Fact] public void TheLaunchCheckPassesTheTitleSyncThenJudgesThePlaceholderArt() {
         string output = Path.Combine(Path.GetTempPath(), "rash-smoke-" + Path.GetRandomFileName());
         var run = Process.Start(new ProcessStartInfo("dotnet", $"\"{typeof(PlayerHost).Assembly.Location}\" --seconds 40 -rash-smoke-test -rash-smoke-output \"{output}\"") { RedirectStandardOutput = true, RedirectStandardError = true });
-        string log = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd(); run.WaitForExit();
+        string log = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd(); run.WaitForExit(); if (Directory.Exists(output)) Directory.Delete(output, true);
         Assert.Contains("RASH_TITLE_SYNC_PASS", log); Assert.Contains("Standalone rendered a flat screen", log);
         Assert.Equal(1, run.ExitCode);
     }
