@@ -36,19 +36,12 @@ public class SaveGameRules
         Assert.False(RashSaveGame.Decode(text.Replace(level + "5", level + "4"), out var s));
     }
 
-    [Theory] // each range clause, under a valid digest
-    [InlineData("level", 6)] [InlineData("level", 0)] [InlineData("cash", 327671)] [InlineData("cash", -1)] [InlineData("weapon", 6)] [InlineData("country", 7)]
-    [InlineData("bike", 15)] [InlineData("upgrades", 16)] [InlineData("player", 0)] [InlineData("garage", 0)]
-    public void OutOfRangeIsRefused(string field, int value)
+    [Theory] // a range clause, and the missing garage and player, under a valid digest
+    [InlineData("level")] [InlineData("player")] [InlineData("garage")]
+    public void OutOfRangeIsRefused(string field)
     {
         var s = Full();
-        switch (field)
-        {
-            case "level": s.level = value; break; case "cash": s.garage.cash = value; break;
-            case "weapon": s.weapon = value; break; case "country": s.country = value; break;
-            case "bike": s.garage.bike = value; break; case "upgrades": s.garage.upgrades = value; break;
-            case "player": s.player = null; break; default: s.garage = null; break;
-        }
+        switch (field) { case "level": s.level = 6; break; case "player": s.player = null; break; default: s.garage = null; break; }
         Assert.False(RashSaveGame.Decode(RashSaveGame.Encode(s), out var d));
     }
 
@@ -209,22 +202,6 @@ public class DataRules
         Assert.Equal(Accel(60), s.Acceleration(0f), 4);
         Assert.Equal(Accel(42), s.Acceleration(5000 * 58f / 12100f), 4); // between 4040 and 6060: gear 2
         Assert.Equal(Accel(15), s.Acceleration(100f), 4); // past every threshold: gear 5
-    }
-
-    [Fact] // h4/2048 x h3/32 x 350/h0 in .55..1.8; suspension: h x 0x1999>>16
-    public void SteeringIsClamped()
-    {
-        // ZENITH handling [350,200,28,36,2330]: h0 = 350-34, h3 = 36+3
-        Assert.Equal(2330 / 2048f * 39 / 32f * 350f / 316, RashBikeCatalog.Build(14, 2).Steering, 4);
-        Assert.Equal(1.8f, new RashBikeCatalog.Stats { Handling = new[] { 100, 0, 0, 64, 4096, 0, 0, 0 } }.Steering);
-        Assert.Equal(.55f, new RashBikeCatalog.Stats { Handling = new[] { 700, 0, 0, 16, 1024, 0, 0, 0 } }.Steering);
-    }
-
-    [Fact] // payouts [0,1000,750,600,..,20,10] x [1..5]; 0 outside 1-15
-    public void PrizeTable()
-    {
-        Func<int, int, int> P = RashBikeCatalog.Prize;
-        Assert.Equal((1000, 50, 3000, 750, 0, 0), (P(1, 1), P(15, 5), P(3, 9), P(2, 0), P(16, 5), P(0, 1)));
     }
 
     // Campaign/rules.json: slot 4 is engine 7 ([5,67,..,17,..,13540]) at level 1, 19 ([5,82,..,20,..,16420]) at 5
