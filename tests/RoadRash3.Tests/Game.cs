@@ -24,6 +24,8 @@ sealed class Game : IDisposable {
     public Game CarAhead() {
         var car = Get<RashTraffic>("traffic").Cars[0]; car.Distance = car.PreviousDistance = Race.PlayerDistance + 30; car.Lane = Get<float>("lane"); car.Speed = 0; return this;
     }
+    // Starts the game again on this game's prefs and chooses CONTINUE.
+    public Game Restart() { var next = new Game(); File.Copy(Prefs, next.Prefs, true); PlayerPrefs.Load(); return next.Run(6, "5.2 key tap DownArrow", "5.5 key tap Return"); }
     public void Dispose() => File.Delete(Prefs);
     public double Now => Time.frameCount * (double)EngineLoop.FrameTime;
     public string At(double offset, string line) => (Now + offset).ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + line;

@@ -66,8 +66,7 @@ public class JobTests {
         Assert.Equal(place <= 3, game.Get<RashCampaignProgress>("progress").Qualified(1, 0));
         game.Run(game.Now + 1, game.At(.5, "key tap Return"));
         Assert.Equal(("Menu", 1), (game.Screen, game.Get<int>("country")));
-        using var next = new Game(); File.Copy(game.Prefs, next.Prefs, true); PlayerPrefs.Load();
-        next.Run(6, "5.2 key tap DownArrow", "5.5 key tap Return");
+        using var next = game.Restart();
         Assert.Equal(cash, next.Garage.Cash); Assert.Equal(1, next.Get<RashPlayerProfile>("profile").stats.racesCompleted);
     }
 
@@ -107,8 +106,7 @@ public class JobTests {
         game.Run(game.Now + 6, game.At(.1, "key tap RightArrow"), game.At(.4, "key tap Return"), game.At(.7, "key tap RightArrow"), game.At(1, "key tap RightArrow"),
             game.At(1.3, "key tap Return"), game.At(1.6, "key tap Return"), game.At(1.9, "key tap RightArrow"), game.At(2.2, "key tap Return"), game.At(2.5, "key tap Escape"), game.At(2.8, "key tap Escape"));
         Assert.Equal("Menu", game.Screen); Assert.Equal(10, game.Garage.OwnedBike);
-        using var next = new Game(); File.Copy(game.Prefs, next.Prefs, true); PlayerPrefs.Load();
-        next.Run(6, "5.2 key tap DownArrow", "5.5 key tap Return");
+        using var next = game.Restart();
         Assert.Equal((10, 20000 + RashBikeCatalog.Get(0).price / 2 - RashBikeCatalog.Get(10).price), (next.Garage.OwnedBike, next.Garage.Cash));
         next.Run(7, "6.3 key tap Return", "6.6 key tap Return").Ride(30, () => next.Get<float>("speed") > RashBikeCatalog.Build(0, 0).MaxSpeed);
         var nitro = next.Get<RashNitro>("nitro"); Assert.Equal(RashBikeCatalog.Get(10).nitro, nitro.Charges);
