@@ -90,7 +90,7 @@ public sealed partial class RashPrototype {
             else art.RegisterProp(fallback, RashCourse.AssetRoot + "/Scenery/model_" + p.model, height, RashCourse.Point(d, l), p.flip);
         }
         for (float z = 60; z < length; z += 90) {
-            bool hut = Mathf.RoundToInt(z / 90) % 2 == 0; float height = hut ? 7 : 10, l = (Mathf.RoundToInt(z / 45) % 2 * 2 - 1) * (HalfRoad + 3 + art.SceneryHalfWidth(z, height, hut));
+            bool hut = Mathf.RoundToInt(z / 90) % 2 == 0; float height = hut ? 7 : 10, l = (Mathf.RoundToInt(z / 180) % 2 * 2 - 1) * (HalfRoad + 3 + art.SceneryHalfWidth(z, height, hut));
             if (RashCourse.NearIntersection(z, RashRoadGeometry.HalfJunction + 10)) continue;
             var fallback = Solid(hut ? "Hut" : "Palm", PrimitiveType.Cube, courseRoot, new Vector3(3, height, 3)); fallback.transform.position = RashCourse.Point(z, l) + Vector3.up * height / 2;
             var detail = fallback.AddComponent<RashSceneryDetail>(); detail.Model = -1; detail.Distance = z; detail.Lane = l;

@@ -32,6 +32,8 @@ public class JobTests {
     [Fact] public void HoldingGasEndsTheCountdownAndRacesPastRivals() {
         using var game = new Game().StartRace();
         Assert.Equal("Racing", game.Screen); Assert.Equal(RashRaceState.Phase.Countdown, game.Race.State);
+        var scenery = game.Get<Transform>("courseRoot").GetComponentsInChildren<RashSceneryDetail>(true);
+        foreach (string kind in new[] { "Hut", "Palm" }) Assert.True(scenery.Any(s => s.name == kind && s.Lane < 0) && scenery.Any(s => s.name == kind && s.Lane > 0), kind + " on both sides");
         game.Run(16, "6.1 key down S", "9.5 key tap D", "10 key tap D", "10.5 key tap D", "11 key tap D");
         Assert.Equal(RashRaceState.Phase.Running, game.Race.State);
         Assert.True(game.Race.PlayerDistance > 200 && game.Race.Place < 15);
