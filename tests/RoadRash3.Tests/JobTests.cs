@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -34,6 +35,9 @@ public class JobTests {
         Assert.Equal("Racing", game.Screen); Assert.Equal(RashRaceState.Phase.Countdown, game.Race.State);
         var scenery = game.Get<Transform>("courseRoot").GetComponentsInChildren<RashSceneryDetail>(true);
         foreach (string kind in new[] { "Hut", "Palm" }) Assert.True(scenery.Any(s => s.name == kind && s.Lane < 0) && scenery.Any(s => s.name == kind && s.Lane > 0), kind + " on both sides");
+        // The cockpit cut-out shows the bottom 9/28 of the road view: the view's bottom edge and the strip's top land on the cut-out's edges.
+        Matrix4x4 view = game.Get<Camera>("roadCamera").projectionMatrix, cut = ((Camera)typeof(RashCockpitUnderlay).GetField("extension", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(game.Get<RashCockpitUnderlay>("underlay"))).projectionMatrix;
+        foreach (var (ndc, edge) in new[] { (-1f, -1f), (-1 + 18 / 28f, 1f) }) { float y = ndc * 10 / view.m11; Assert.Equal(edge, (cut.m11 * y - cut.m12 * 10 + cut.m13) / (cut.m31 * y - cut.m32 * 10 + cut.m33), 3); }
         game.Run(16, "6.1 key down S", "9.5 key tap D", "10 key tap D", "10.5 key tap D", "11 key tap D");
         Assert.Equal(RashRaceState.Phase.Running, game.Race.State);
         Assert.True(game.Race.PlayerDistance > 200 && game.Race.Place < 15);

@@ -47,8 +47,8 @@ public sealed class RashCockpitUnderlay : MonoBehaviour
         extension.depth = source.depth - 0.1f;
         extension.transform.SetPositionAndRotation(source.transform.position, source.transform.rotation);
         Matrix4x4 cutOut = Matrix4x4.identity;
-        cutOut.m11 = 19f / 9f;
-        cutOut.m13 = 28f / 9f;
+        cutOut.m11 = 28f / 9f;
+        cutOut.m13 = 19f / 9f;
         extension.projectionMatrix = cutOut * source.projectionMatrix;
         extension.enabled = visible;
     }
