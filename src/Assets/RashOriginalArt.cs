@@ -299,7 +299,7 @@ public sealed class RashOriginalArt : MonoBehaviour {
         Material mat = new Material(Shader.Find("Rash/OriginalBackdrop"));
         mat.mainTexture = texture;
         mat.SetFloat("_CloudRepeat", name == "Clouds" ? 1f : 0f);
-        texture.wrapMode = TextureWrapMode.Repeat;
+        if (texture) texture.wrapMode = TextureWrapMode.Repeat;
         go.GetComponent<MeshRenderer>().sharedMaterial = mat;
         ownedMaterials.Add(mat);
         return mat;
@@ -318,8 +318,8 @@ public sealed class RashOriginalArt : MonoBehaviour {
                     (trackIndex == 4 ? p.z * Mathf.Tan(
                         sky.Camera.fieldOfView * 0.5f * Mathf.Deg2Rad) * 0.44f : 0f);
                 c.localPosition = p;
-                sky.Horizon.mainTexture.wrapMode = sky.Clouds.mainTexture.wrapMode =
-                    TextureWrapMode.Repeat;
+                if (sky.Horizon.mainTexture) sky.Horizon.mainTexture.wrapMode = TextureWrapMode.Repeat;
+                if (sky.Clouds.mainTexture) sky.Clouds.mainTexture.wrapMode = TextureWrapMode.Repeat;
                 sky.Root.name = "Original " + RashCountryCatalog.Get(trackIndex).name + " panorama";
             }
         }
