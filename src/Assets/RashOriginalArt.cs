@@ -327,11 +327,12 @@ public sealed class RashOriginalArt : MonoBehaviour {
     }
     public void SetCourseRoot(Transform root) { courseRoot = root; }
     public void ClearCourseScenery() {
-        foreach (GameObject actor in spriteScenery) if (actor) {
+        System.Predicate<GameObject> course = go => !go || go.transform.IsChildOf(courseRoot);
+        foreach (GameObject actor in spriteScenery) if (actor && course(actor)) {
             billboards.Remove(actor.transform); actor.SetActive(false);
         }
         foreach (var sprite in courseSprites) if (sprite) { ownedSprites.Remove(sprite); Destroy(sprite); }
-        courseSprites.Clear(); spriteScenery.Clear(); originalScenery.Clear();
+        courseSprites.Clear(); spriteScenery.RemoveAll(course); originalScenery.RemoveAll(course);
         flags.Clear();
     }
     public void Toggle() { enabledArt = !enabledArt; RefreshVisibility(); }

@@ -129,6 +129,7 @@ namespace UnityEngine
             Vector3 ps = p is null ? Vector3.one : p.lossyScale;
             ls = new(ps.x != 0 ? scale.x / ps.x : 0, ps.y != 0 ? scale.y / ps.y : 0, ps.z != 0 ? scale.z / ps.z : 0);
         }
+        public bool IsChildOf(Transform p) { for (Transform t = this; t is not null; t = t.parent) if (ReferenceEquals(t, p)) return true; return false; }
         public void SetAsFirstSibling() { if (parentTransform is null) return; parentTransform.children.Remove(this); parentTransform.children.Insert(0, this); }
         public Transform Find(string path)
         {

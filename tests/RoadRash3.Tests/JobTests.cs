@@ -161,6 +161,7 @@ public class JobTests {
         game.Run(game.Now + 6, keys.Select((k, i) => game.At(.1 + i * .3, "key tap " + k)).ToArray());
         Assert.Equal("Racing", game.Screen);
         Assert.Equal(1, RashCourse.CountryIndex); Assert.Equal(2, RashCourse.Level); Assert.Equal(2, game.Race.StageLevel);
+        Assert.All(game.Get<List<Transform>>("cars"), car => Assert.True(car.GetComponentInChildren<RashTrafficVisual>(true).gameObject.activeInHierarchy));
         Assert.Equal(RashCourse.Data.roadActors.Select(a => RashCourse.Distance(a.nativeDistance)).Append(RashRaceState.StartDistance + 6).Append(RashCourse.FinishDistance),
             game.Get<RashRoadActors>("actors").Actors.Select(a => a.StartDistance));
     }
