@@ -10,7 +10,7 @@ public sealed partial class RashPrototype {
     RawImage roadView; Material solid; Camera[] mirrors; Transform player, policeRoot, courseRoot; readonly Transform[] rivals = new Transform[RashRaceState.RivalCount];
     readonly RashPlayerRecovery[] recoveries = new RashPlayerRecovery[RashRaceState.RivalCount + 2];
     readonly List<Transform> cars = new List<Transform>(), crossCars = new List<Transform>(), actorSprites = new List<Transform>(), cans = new List<Transform>();
-    readonly List<RashRoadObstacle> obstacles = new List<RashRoadObstacle>();
+    readonly List<RashRoadObstacle> obstacles = new List<RashRoadObstacle>(); readonly List<Object> surfaceAssets = new List<Object>();
     readonly float[] jumps = new float[RashRaceState.RivalCount], rivalDistance = new float[RashRaceState.RivalCount], rivalLane = new float[RashRaceState.RivalCount];
     float speed, lane, distance, laneVelocity, rampTime, endTime, weaponMessageTime, policeDistance, policeLane; bool launch, wasRiding; int raceId, weaponSeen;
     RashGarage.Receipt receipt;
@@ -59,13 +59,13 @@ public sealed partial class RashPrototype {
     }
     void Surface(string name, Mesh mesh, Color color) {
         var go = new GameObject(name); go.transform.SetParent(courseRoot, false);
-        go.AddComponent<MeshFilter>().sharedMesh = mesh; go.AddComponent<MeshRenderer>().sharedMaterial = new Material(solid) { color = color };
+        go.AddComponent<MeshFilter>().sharedMesh = mesh; surfaceAssets.Add(mesh); surfaceAssets.Add(go.AddComponent<MeshRenderer>().sharedMaterial = new Material(solid) { color = color });
     }
 
     // The course of the selected country and level: road, scenery, road props, actors, flag girls and crossing cars.
     void BuildCourse() {
         if (!RashCourse.Select(country, level) && courseRoot) return;
-        if (courseRoot) { art.ClearCourseScenery(); Destroy(courseRoot.gameObject); }
+        if (courseRoot) { art.ClearCourseScenery(); Destroy(courseRoot.gameObject); foreach (var asset in surfaceAssets) Destroy(asset); surfaceAssets.Clear(); }
         courseRoot = new GameObject("Course").transform; courseRoot.SetParent(transform, false); art.SetCourseRoot(courseRoot);
         obstacles.Clear(); actors.Actors.Clear(); actorSprites.Clear(); crossCars.Clear();
         float length = RashCourse.FinishDistance + 240;
@@ -253,7 +253,7 @@ public sealed partial class RashPrototype {
             if (near >= 0 && Mathf.Abs(race.Rivals[near].Distance - race.PlayerDistance) < 3.2f && Mathf.Abs(race.Rivals[near].Lane - lane) < 2.3f && race.StrikeRival(near, strike, left ? -1 : 1)) {
                 audio.CombatHit(strike == RashStrike.Weapon ? weapon : RashWeapon.None, (race.Rivals[near].Lane - lane) / 8, RashCombat.FemaleVoice(race.Rivals[near].Name)); haptics.Pulse(.4f, .6f, .12f);
             }
-            if (police.Active && Mathf.Abs(police.Rider.Distance - race.PlayerDistance) < 3.2f && Mathf.Abs(police.Rider.Lane - lane) < 2.3f) { police.Hit(race, strike, strike == RashStrike.Weapon ? weapon : RashWeapon.None); audio.CombatHit(weapon); }
+            if (police.Active && Mathf.Abs(police.Rider.Distance - race.PlayerDistance) < 3.2f && Mathf.Abs(police.Rider.Lane - lane) < 2.3f) { police.Hit(race, strike, strike == RashStrike.Weapon ? weapon : RashWeapon.None); audio.CombatHit(strike == RashStrike.Weapon ? weapon : RashWeapon.None); }
             foreach (var a in actors.Actors) if (Mathf.Abs(a.Distance - race.PlayerDistance) < 3.2f && Mathf.Abs(a.Lane - lane) < 2.3f && actors.Punch(a)) audio.Person(a);
         }
         for (int i = 0; i < rivals.Length; i++) {
