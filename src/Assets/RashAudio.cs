@@ -161,8 +161,8 @@ public sealed class RashAudio : MonoBehaviour
     public void Hit(RashWeapon weapon, float volume = 1, float pan = 0)
     {
         if (weapon == RashWeapon.OilCan) return;
-        int clouds = variant++ % 3;
-        int sequence = weapon == RashWeapon.CattleProd ? 51 : weapon == RashWeapon.Crowbar ? 97 + clouds : weapon == RashWeapon.Chain ? new[] { 64, 65, 66, 65 }[variant % 4] : weapon == RashWeapon.Club ? 67 + clouds : 85 + clouds;
+        int take = variant++ % 3;
+        int sequence = weapon == RashWeapon.CattleProd ? 51 : weapon == RashWeapon.Crowbar ? 97 + take : weapon == RashWeapon.Chain ? new[] { 64, 65, 66, 65 }[variant % 4] : weapon == RashWeapon.Club ? 67 + take : 85 + take;
         Play(sequence, volume, pan);
     }
 

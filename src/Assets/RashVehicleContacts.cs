@@ -16,19 +16,19 @@ public static class RashVehicleContacts
     }
     public static int Resolve(RashTraffic highway,RashCrossTraffic crossing,float playerDistance)
     {
-        int ownerCrashes=0;
+        int nearbyCrashes=0;
         const float Radius=6.2699995f;
-        foreach(RashCrossTraffic.Car person in crossing.Cars) if(person.Active)
+        foreach(RashCrossTraffic.Car crossCar in crossing.Cars) if(crossCar.Active)
             foreach(RashTraffic.Car traffic in highway.Cars){
-                if(traffic.Respawned||traffic.Wrecked&&person.Wrecked)continue;
-                Vector2 oldDelta=new(traffic.Lane-person.PreviousLane,traffic.PreviousDistance-person.Distance),
-                    newDelta=new(traffic.Lane-person.Lane,traffic.Distance-person.Distance);
+                if(traffic.Respawned||traffic.Wrecked&&crossCar.Wrecked)continue;
+                Vector2 oldDelta=new(traffic.Lane-crossCar.PreviousLane,traffic.PreviousDistance-crossCar.Distance),
+                    newDelta=new(traffic.Lane-crossCar.Lane,traffic.Distance-crossCar.Distance);
                 if(!Swept(oldDelta,newDelta,Vector2.one*Radius,out float time))continue;
                 traffic.Distance=Mathf.Lerp(traffic.PreviousDistance,traffic.Distance,time);
-                person.Lane=Mathf.Lerp(person.PreviousLane,person.Lane,time);
+                crossCar.Lane=Mathf.Lerp(crossCar.PreviousLane,crossCar.Lane,time);
                 if(!traffic.Wrecked)traffic.PreCrashSpeed=traffic.Speed;
-                traffic.Wrecked=person.Wrecked=true;traffic.Speed=0;
-                if(Mathf.Abs(person.Distance-playerDistance)<120)ownerCrashes++;
+                traffic.Wrecked=crossCar.Wrecked=true;traffic.Speed=0;
+                if(Mathf.Abs(crossCar.Distance-playerDistance)<120)nearbyCrashes++;
             }
         // Crossing vehicles can hit each other too; using the previous frame prevents fast cross-traffic from tunnelling.
         for(int i=0;i<crossing.Cars.Count;i++)for(int j=i+1;j<crossing.Cars.Count;j++){
@@ -37,8 +37,8 @@ public static class RashVehicleContacts
                 new(8.36f,4.18f),out float time))continue;
             a.Lane=Mathf.Lerp(a.PreviousLane,a.Lane,time);b.Lane=Mathf.Lerp(b.PreviousLane,b.Lane,time);
             a.Wrecked=b.Wrecked=true;
-            if(Mathf.Abs(a.Distance-playerDistance)<120)ownerCrashes++;
+            if(Mathf.Abs(a.Distance-playerDistance)<120)nearbyCrashes++;
         }
-        return ownerCrashes;
+        return nearbyCrashes;
     }
 }

@@ -332,8 +332,8 @@ public sealed class RashDisplay : MonoBehaviour
     public static Rect Viewport(float width, float height)
     {
         const float aspect = 16f / 9f;
-        float usableHeight = Mathf.Min(width, height * aspect), usableWidth = usableHeight * 9f / 16f;
-        return new Rect((width - usableHeight) * .5f, (height - usableWidth) * .5f, usableHeight, usableWidth);
+        float usableWidth = Mathf.Min(width, height * aspect), usableHeight = usableWidth * 9f / 16f;
+        return new Rect((width - usableWidth) * .5f, (height - usableHeight) * .5f, usableWidth, usableHeight);
     }
 
     public void LayoutNow()

@@ -89,8 +89,8 @@ public sealed class RashMenuGraphics
                 pixels[(Height - 1 - j) * Width + i] = color;
     }
     void Border(int x,int y,int w,int h,Color32 color){ Fill(x,y,w,1,color); Fill(x,y+h-1,w,1,color); Fill(x,y,1,h,color); Fill(x+w-1,y,1,h,color); }
-    void Text(string text,int x,int y,bool selected=false,int advance=8){ text=prompts.Rewrite(text); Color32[] font=selected?gold:blue; int row=Chars.Length*8; string normalized=text.ToUpperInvariant();
-        for(int c=0;c<normalized.Length;c++){char ch=normalized[c];int l=Chars.IndexOf(ch);if(l>=0) for(int row8=0;row8<8;row8++) for(int col=0;col<8;col++){int tx=x+col,ty=y+row8;Color32 p=font[(7-row8)*row+l*8+col];if(p.a>0&&tx>=0&&tx<Width&&ty>=0&&ty<Height)pixels[(Height-1-ty)*Width+tx]=p;}x+=advance;}}
+    void Text(string text,int x,int y,bool selected=false,int advance=8){ text=prompts.Rewrite(text); Color32[] font=selected?gold:blue; int stride=Chars.Length*8; string normalized=text.ToUpperInvariant();
+        for(int c=0;c<normalized.Length;c++){char ch=normalized[c];int glyph=Chars.IndexOf(ch);if(glyph>=0) for(int row=0;row<8;row++) for(int col=0;col<8;col++){int tx=x+col,ty=y+row;Color32 p=font[(7-row)*stride+glyph*8+col];if(p.a>0&&tx>=0&&tx<Width&&ty>=0&&ty<Height)pixels[(Height-1-ty)*Width+tx]=p;}x+=advance;}}
     void Center(string text,int y,bool selected=true,int advance=8){ text=prompts.Rewrite(text); Text(text,(Width-text.Length*advance)/2,y,selected,advance);}
     void Card(string title){ Array.Copy(main,pixels,pixels.Length); Fill(12,48,296,168,Black); Border(12,48,296,168,Blue); Center(title,60); Fill(24,76,272,1,Blue);}
     public Texture2D Opening(bool hasContinue, int selected, string message="", Texture2D background=null, bool showButtons=true)

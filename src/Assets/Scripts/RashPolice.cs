@@ -256,8 +256,8 @@ public sealed class RashPolice
         foreach (var car in traffic)
         {
             float gap = car.Distance - Rider.Distance;
-            float seconds = Mathf.Clamp(Rider.Speed - car.Speed, 12f, 45f);
-            if (gap > -6f && gap < seconds && Mathf.Abs(car.Lane - lane) < 2.79f) return false;
+            float lookahead = Mathf.Clamp(Rider.Speed - car.Speed, 12f, 45f);
+            if (gap > -6f && gap < lookahead && Mathf.Abs(car.Lane - lane) < 2.79f) return false;
         }
         return true;
     }

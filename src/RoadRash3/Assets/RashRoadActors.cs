@@ -30,14 +30,14 @@ public sealed class RashRoadActorVisual:MonoBehaviour{RashRoadActors.Actor actor
 public bool IsDown=>actor!=null&&actor.Down>0;
 public void Initialize(RashRoadActors.Actor value){actor=value;image=GetComponent<SpriteRenderer>();if(actor.Type==RashRoadActors.Kind.FlagGirl)return;
 string name=actor.Type==RashRoadActors.Kind.Pedestrian?"pedestrian_"+actor.Variant:actor.Type==RashRoadActors.Kind.SmallAnimal?"animal_small":"animal_large";
-var clip=Resources.Load<Texture2D>("RoadRash3/"+(actor.NativeIdle??"Population/"+name+"_idle"));
-var down=Resources.Load<Texture2D>("RoadRash3/"+(actor.NativeHit??"Population/"+name+"_hit"));
+var idleTexture=Resources.Load<Texture2D>("RoadRash3/"+(actor.NativeIdle??"Population/"+name+"_idle"));
+var hitTexture=Resources.Load<Texture2D>("RoadRash3/"+(actor.NativeHit??"Population/"+name+"_hit"));
 image.flipX=actor.NativeFlip;
-if(!clip||!down)return;
+if(!idleTexture||!hitTexture)return;
 float visualH=actor.Type==RashRoadActors.Kind.Pedestrian?2.97f:actor.Type==RashRoadActors.Kind.SmallAnimal?1.4f:2.8f;if(actor.WorldHeight>0)visualH=actor.WorldHeight;
 var library=Resources.Load<TextAsset>("RoadRash3/Population/population_clips");float native=36f;if(library){var parsed=JsonUtility.FromJson<Library>(library.text);foreach(var frame in parsed.frames)if(frame.name==name+"_idle")native=frame.height;}
 if(actor.NativeHeight>0)native=actor.NativeHeight;
-float height=native/visualH;idle=Sprite.Create(clip,new Rect(0,0,clip.width,clip.height),new Vector2(.5f,.05f),height);hit=Sprite.Create(down,new Rect(0,0,down.width,down.height),new Vector2(.5f,.05f),height);image.sprite=idle;image.flipX=actor.NativeFlip;}
+float height=native/visualH;idle=Sprite.Create(idleTexture,new Rect(0,0,idleTexture.width,idleTexture.height),new Vector2(.5f,.05f),height);hit=Sprite.Create(hitTexture,new Rect(0,0,hitTexture.width,hitTexture.height),new Vector2(.5f,.05f),height);image.sprite=idle;image.flipX=actor.NativeFlip;}
 void OnEnable(){Camera.onPreCull+=Prepare;}void OnDisable(){Camera.onPreCull-=Prepare;}
 void Prepare(Camera camera){if(actor==null)return;
 if(idle&&hit){image.flipX=actor.NativeFlip;image.sprite=IsDown?hit:idle;transform.rotation=Quaternion.Euler(0,camera.transform.eulerAngles.y,0);return;}

@@ -156,10 +156,10 @@ public sealed class RashHudGraphics
                 const string symbols = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ ?!,.;:$()+-'=/";
                 int item = symbols.IndexOf(c);
                 if (item < 0) { x += 8; continue; }
-                Color32 clearBadgePink = new(219, 255, 255, 255);
+                Color32 symbolTint = new(219, 255, 255, 255);
                 for (int sy = 0; sy < 8; sy++) for (int sx = 0; sx < 8; sx++)
                         if (nameSymbols[(7 - sy) * symbols.Length * 8 + item * 8 + sx].a > 0)
-                            RectFill(x + sx, y + sy, 1, 1, clearBadgePink);
+                            RectFill(x + sx, y + sy, 1, 1, symbolTint);
             }
             x += 8;
         }
