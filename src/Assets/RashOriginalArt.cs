@@ -434,7 +434,7 @@ public sealed class RashOriginalArt : MonoBehaviour {
         RashRiderAnimation animation;
         if (bikeAnimations.TryGetValue(root, out animation)) {
             animation.SetDown(down);
-            float p = down ? Mathf.Clamp01((2.8f - remaining) / 0.5f) : 0f;
+            float p = down ? Mathf.Clamp01((RashRaceState.PlayerFallBeforeRunning - remaining) / 0.5f) : 0f;
             animation.transform.localPosition = new Vector3(p * 1.5f,
                 down ? Mathf.Sin(p * Mathf.PI) * 1.1f : 0f, p * 1.5f);
         }

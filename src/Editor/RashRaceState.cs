@@ -127,7 +127,7 @@ public sealed class RashRaceState
     public void Reset()
     {
         PlayerCoast.Reset(); lastRidingSpeed = 0f; State = Phase.Countdown; Countdown = 3f; Elapsed = 0f; AdviserProvoked = 0;
-        PlayerDistance = StartDistance; PlayerBalance = 100f; PlayerDown = PlayerStun = 0f; HasBeenKnockedOut = knockoutFall = false; PlayerThrowOffset = ThrowOffset; PlayerThrowHeight = PickupDuration;
+        PlayerDistance = StartDistance; PlayerBalance = 100f; PlayerDown = PlayerStun = 0f; HasBeenKnockedOut = knockoutFall = false; PlayerThrowOffset = ThrowOffset; PlayerThrowHeight = .9f;
         bumpCooldown = 0f; BumpEventVersion = 0; BumpPan = 0f; BikeHealth = 100f; PlayerRecovery = Recovery.Riding;
         RecoveryPhaseTime = RecoveryTime = 0f; WalkInput = Vector2.zero; GameOverReason = null; PlayerLane = 0; BikePosition = FootPosition = new Vector2(0, StartDistance); obstacleGrace = 0f; PlayerFinishTime = -1f; PlayerFalls = Knockdowns = 0; playerHitCooldown = 0f;
         PlayerAttacker = -1;
@@ -137,10 +137,10 @@ public sealed class RashRaceState
         nextRivalAttackTime = 0f; PlayerReaction = 0f; PlayerAttackWindup = 0f; WeaponEvent = null; WeaponEventVersion = 0;
         for (int i = 0; i < RivalCount; i++) { var r = Rivals[i];
             r.Coast.Reset();
-            r.Distance = 26f + (4 - i / 3) * 8; r.Lane = (i % 3 - 1) * PlayerFallBeforeRunning * RoadScale; r.TargetLane = r.Lane;
+            r.Distance = 26f + (4 - i / 3) * 8; r.Lane = (i % 3 - 1) * 2.8f * RoadScale; r.TargetLane = r.Lane;
             r.Speed = r.Stun = r.Recoil = r.Down = r.HitCooldown = r.ShoveRecovery = r.KickSlideTime = r.BodyShoveCooldown = 0f; r.Contender = false; r.OilReleased = true; r.Balance = 100f; r.Falls = 0; r.FinishTime = -1f; r.HitSide = 1f;
             var rider = RashCampaignRules.ForSlot(StageLevel, i); r.Name = rider.name; r.Weapon = RashCampaignRules.Weapon(rider.weapon); r.NativePerformanceClass = rider.performance; r.Reaction = 0f; r.AttackCooldown = (12f + i * .5f) / AggressionRate; r.DecisionTime = i * .03f; r.AttackWindup = 0f; r.AttackStarted = false; r.ProvokedFor = 0f; r.Opportunist = r.Name == "SCAB BOY" || r.Name == "AXLE"; r.RubberBand = 0f; r.CatchupDelay = 4f; r.RecoveryState = Recovery.Riding; r.CrashGrace = r.RecoveryPhaseTime = r.RecoveryTime = 0f;
-            r.FootPosition = r.BikePosition = new Vector2(r.Lane, r.Distance); r.ThrowOrigin = r.FootPosition; r.ThrowDisplacement = ThrowOffset; r.ThrowHeight = PickupDuration; r.CollisionDaze = false; r.RunOverCooldown = 0f; r.LaunchWheelie = true; r.WheelieAmount = 0f; r.Hazards.Reset(); }
+            r.FootPosition = r.BikePosition = new Vector2(r.Lane, r.Distance); r.ThrowOrigin = r.FootPosition; r.ThrowDisplacement = ThrowOffset; r.ThrowHeight = .9f; r.CollisionDaze = false; r.RunOverCooldown = 0f; r.LaunchWheelie = true; r.WheelieAmount = 0f; r.Hazards.Reset(); }
     }
     public void AdvanceCountdown(float dt)
     {
@@ -174,7 +174,7 @@ public sealed class RashRaceState
     void BeginPlayerFall(bool staminaKnockout = false, bool countWreck = true)
     {
         if (countWreck && LifetimeStats != null) LifetimeStats.wrecks++;
-        knockoutFall = staminaKnockout; PlayerThrowOffset = ThrowOffset; PlayerThrowHeight = PickupDuration;
+        knockoutFall = staminaKnockout; PlayerThrowOffset = ThrowOffset; PlayerThrowHeight = .9f;
         if (staminaKnockout) HasBeenKnockedOut = true;
         PlayerRecovery = Recovery.Thrown; RecoveryTime = RecoveryPhaseTime = 0f;
         BikePosition = FootPosition = playerThrowOrigin = new Vector2(PlayerLane, PlayerDistance);
@@ -207,7 +207,7 @@ public sealed class RashRaceState
         rival.Falls++;
         rival.RecoveryState = Recovery.Thrown; rival.RecoveryTime = rival.RecoveryPhaseTime = 0f;
         rival.FootPosition = rival.BikePosition = new Vector2(rival.Lane, rival.Distance);
-        rival.ThrowOrigin = rival.FootPosition; rival.ThrowDisplacement = ThrowOffset; rival.ThrowHeight = PickupDuration; rival.CollisionDaze = false;
+        rival.ThrowOrigin = rival.FootPosition; rival.ThrowDisplacement = ThrowOffset; rival.ThrowHeight = .9f; rival.CollisionDaze = false;
         if (coast) rival.Coast.Begin(rival.BikePosition, previousSpeed);
         rival.LaunchWheelie = true; rival.WheelieAmount = 0f; rival.Hazards.Reset();
     }
@@ -232,7 +232,7 @@ public sealed class RashRaceState
     public bool RunOverRider(Rival rider)
     {
         if (State != Phase.Running || rider.Down <= 0f || rider.RunOverCooldown > 0f) return false;
-        rider.Hazards.Reset(); rider.ThrowOrigin = rider.FootPosition; rider.ThrowDisplacement = ThrowOffset; rider.ThrowHeight = PickupDuration;
+        rider.Hazards.Reset(); rider.ThrowOrigin = rider.FootPosition; rider.ThrowDisplacement = ThrowOffset; rider.ThrowHeight = .9f;
         rider.CollisionDaze = false; rider.RecoveryState = Recovery.Thrown; rider.RecoveryTime = rider.RecoveryPhaseTime = 0f;
         rider.RunOverCooldown = 1.4f; rider.Falls++; return true;
     }
@@ -250,7 +250,7 @@ public sealed class RashRaceState
         if (LifetimeStats != null) LifetimeStats.hitsLanded++;
         RashWeapon playerWeapon = strike == RashStrike.Weapon ? PlayerWeapon : RashWeapon.None;
         if  ((strike==RashStrike.Punch || strike==RashStrike.Backhand) && PlayerWeapon == RashWeapon.None && r.Weapon != RashWeapon.None &&
-            r.AttackWindup>0f && r.AttackWindup<=.12f) {
+            r.AttackWindup>0f && r.AttackWindup<=RashCombat.StealWindow) {
             inventory.HeldWeapon = r.Weapon; r.Weapon = RashWeapon.None; WeaponEvent = "STOLE " + RashCombat.WeaponName(PlayerWeapon) + " FROM " + r.Name; WeaponEventVersion++; }
         if (r.Name == "NATASHA") AdviserProvoked = 3;
         r.ProvokedFor = 20f;
@@ -271,7 +271,7 @@ public sealed class RashRaceState
             if (distance < best) { best = distance; found = i; } }
         return found;
     }
-    void StrikePlayer(int index) { var r = Rivals[index]; ReceiveStrike(r, index); }
+    void StrikePlayer(int index) => ReceiveStrike(Rivals[index], index);
     public bool StrikePlayerFromPolice(Rival officer)
     {
         if (State != Phase.Running || PlayerDown > 0f || playerHitCooldown > 0f) return false;
@@ -280,7 +280,7 @@ public sealed class RashRaceState
     void ReceiveStrike(Rival rival, int attackerIndex)
     {
         var weapon = rival.Weapon; if (LifetimeStats != null) LifetimeStats.hitsReceived++;
-        PlayerHitWeapon = weapon; if (weapon == RashWeapon.None && PlayerWeapon != RashWeapon.None && PlayerAttackKind == RashStrike.Weapon && PlayerAttackWindup>0f && PlayerAttackWindup<=.12f) { rival.Weapon = PlayerWeapon; inventory.HeldWeapon = RashWeapon.None; WeaponEvent = rival.Name + " STOLE YOUR " + RashCombat.WeaponName(rival.Weapon); WeaponEventVersion++; }
+        PlayerHitWeapon = weapon; if (weapon == RashWeapon.None && PlayerWeapon != RashWeapon.None && PlayerAttackKind == RashStrike.Weapon && PlayerAttackWindup>0f && PlayerAttackWindup<=RashCombat.StealWindow) { rival.Weapon = PlayerWeapon; inventory.HeldWeapon = RashWeapon.None; WeaponEvent = rival.Name + " STOLE YOUR " + RashCombat.WeaponName(rival.Weapon); WeaponEventVersion++; }
         PlayerAttacker = attackerIndex; PlayerAttackerName = rival.Name; PlayerHealthBeforeHit = PlayerBalance;
         PlayerLastDamage = RashCombat.Damage(weapon);
         PlayerBalance = Mathf.Max(0, PlayerBalance - PlayerLastDamage);
@@ -435,10 +435,10 @@ public sealed class RashRaceState
     {
         if (rival.Down>0f) { StepRivalRecovery(rival,dt); return; }
         float previous=rival.Speed; rival.Speed=Mathf.MoveTowards(previous,0f,dt*60f);
-        float limit=FinishDistance+PlayerReturnSpeed+index/3*5;
+        float limit=FinishDistance+10f+index/3*5;
         rival.Distance=Mathf.Min(limit,rival.Distance+(previous+rival.Speed)*.5f*Mathf.Min(dt,previous/60f));
         if (rival.Distance>=limit) rival.Speed=0f;
-        rival.Lane=Mathf.MoveTowards(rival.Lane,(index%3-1)*PlayerFallBeforeRunning*RoadScale,dt*2f);
+        rival.Lane=Mathf.MoveTowards(rival.Lane,(index%3-1)*2.8f*RoadScale,dt*2f);
     }
     public void Step(float dt, float playerDistance, float playerLane, float playerSpeed, Func<float, float> curvature)
     {
@@ -449,7 +449,7 @@ public sealed class RashRaceState
         bumpCooldown = Mathf.Max(0f, bumpCooldown - dt);
         PlayerAttacker = -1; obstacleGrace = Mathf.Max(0f, obstacleGrace-dt);playerHitCooldown=Mathf.Max(0,playerHitCooldown-dt);PlayerStun=Mathf.Max(0,PlayerStun-dt);PlayerReaction=Mathf.Max(0,PlayerReaction-dt);
         bool playerRecovering = PlayerRecovery != Recovery.Riding;
-        if (!playerRecovering && PlayerBalance>0) PlayerBalance = Mathf.Min(PlayerStaminaLimit, PlayerBalance + 2.34375f * dt);
+        if (!playerRecovering && PlayerBalance>0) PlayerBalance = Mathf.Min(PlayerStaminaLimit, PlayerBalance + RashCombat.StaminaRecoveryPerSecond * dt);
         StepRecovery(dt); if (State != Phase.Running) return;
         if (playerRecovering) { playerDistance=FootPosition.y; playerLane=FootPosition.x; }
         for (int i = 0; i < RivalCount; i++) Rivals[i].Contender = IsCloseContender(i, playerDistance);
@@ -486,11 +486,11 @@ public sealed class RashRaceState
                     -2f, 6.5f) - target;
             float rate=dt*(playerGap<0?2.2f:1.5f)*OpponentPace;r.RubberBand=Mathf.MoveTowards(r.RubberBand,chase,rate);
             float caughtTarget = target + r.RubberBand;
-            if (Mathf.Abs(r.Lane)>6.934375f) caughtTarget = Mathf.Min(caughtTarget,34.761906f);
+            if (Mathf.Abs(r.Lane)>6.934375f) caughtTarget = Mathf.Min(caughtTarget,RashOffRoad.SpeedFloor);
             foreach (var o in Rivals) if (o!=r && !o.Finished && o.Distance>r.Distance && o.Distance-r.Distance < 7f && Mathf.Abs(o.Lane-r.Lane) < 1.25f) caughtTarget = Mathf.Min(caughtTarget,Mathf.Max(0f,o.Speed-3f));
             if (playerDistance>r.Distance && playerGap<7f && Mathf.Abs(playerLane-r.Lane)<1.25f) caughtTarget=Mathf.Min(caughtTarget,Mathf.Max(0,playerSpeed-3f));
-            float acceleration = Mathf.Lerp(22f+i%4,14f+i%4,Mathf.InverseLerp(3f,7f,Elapsed))*OpponentPace*.628f*RashCampaignRules.AccelerationRatio(StageLevel,i,r.Speed);
-            float deceleration = Mathf.Abs(r.Lane)>6.934375f&&caughtTarget>=34.761906f?18.75f:30f;
+            float acceleration = Mathf.Lerp(22f+i%4,14f+i%4,Mathf.InverseLerp(3f,7f,Elapsed))*OpponentPace*RashBikeCatalog.AccelerationPacing*RashCampaignRules.AccelerationRatio(StageLevel,i,r.Speed);
+            float deceleration = Mathf.Abs(r.Lane)>6.934375f&&caughtTarget>=RashOffRoad.SpeedFloor?RashOffRoad.Deceleration:30f;
             r.Speed = Mathf.MoveTowards(r.Speed, Mathf.Max(0f, caughtTarget), dt * (caughtTarget<r.Speed?deceleration:acceleration));
             if (r.Speed<.5f) r.LaunchWheelie=true;
             float estimatedMph=r.Speed*2.1f;
@@ -512,7 +512,7 @@ public sealed class RashRaceState
                 float range=r.Weapon==RashWeapon.OilCan?32f:3.2f;
                 float laneRange=r.Weapon==RashWeapon.OilCan?5f:2.3f;
                 if (Mathf.Abs(r.Distance-playerDistance)<range && Mathf.Abs(r.Lane-playerLane)<laneRange) {
-                    r.AttackCooldown=(r.ProvokedFor>0?6f+(i%3)*1.25f:18f+(i%3)*3f)/AggressionRate; nextRivalAttackTime=Elapsed+2.75f; r.AttackWindup=r.Weapon==RashWeapon.None?.24f:.41666666f; r.AttackStarted=true;r.OilReleased=false; }
+                    r.AttackCooldown=(r.ProvokedFor>0?6f+(i%3)*1.25f:18f+(i%3)*3f)/AggressionRate; nextRivalAttackTime=Elapsed+2.75f; r.AttackWindup=r.Weapon==RashWeapon.None?.24f:RashCombat.WeaponImpactTime; r.AttackStarted=true;r.OilReleased=false; }
             }
         }
         float previousPlayer=PlayerDistance;
