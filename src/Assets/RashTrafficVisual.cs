@@ -29,14 +29,14 @@ public sealed class RashTrafficVisual : MonoBehaviour
         for(int i=0;i<4;i++) {
             if(front[i]) Destroy(front[i]);
             if(rear[i])Destroy(rear[i]);
-            front[i]=Make(Resources.Load<Texture2D>(root+Family+"_front_"+i),i==3?0:f.width/4.18f);
-            rear[i]=Make(Resources.Load<Texture2D>(root+Family+"_rear_"+i),i==3?0:r.width/4.18f);
+            front[i]=Make(Resources.Load<Texture2D>(root+Family+"_front_"+i),i==3?0:f.width/RashTraffic.VehicleWidth);
+            rear[i]=Make(Resources.Load<Texture2D>(root+Family+"_rear_"+i),i==3?0:r.width/RashTraffic.VehicleWidth);
         }
         image.sprite=rear[0];
     }
     private static Sprite Make(Texture2D texture,float pixelsPerUnit)
     {
-        if(pixelsPerUnit==0)pixelsPerUnit=texture.width/8.36f;
+        if(pixelsPerUnit==0)pixelsPerUnit=texture.width/RashTraffic.VehicleLength;
         return Sprite.Create(texture,new Rect(0,0,texture.width,texture.height),new Vector2(.5f,0),pixelsPerUnit,0,SpriteMeshType.FullRect);
     }
     private void OnEnable() { Camera.onPreCull += PrepareForCamera; }
@@ -53,7 +53,7 @@ public sealed class RashTrafficVisual : MonoBehaviour
         image.flipX = sideOnly ? Vector3.Dot(vehicle.forward,camera.transform.right)<0 : side<0;
         transform.localScale = Vector3.one;
         VisibleWidth = image.sprite.bounds.size.x;
-        float depth = (Mathf.Abs(forward) * 8.36f + Mathf.Abs(side) * 4.18f) * .5f;
+        float depth = (Mathf.Abs(forward) * RashTraffic.VehicleLength + Mathf.Abs(side) * RashTraffic.VehicleWidth) * .5f;
         transform.position = vehicle.position + n * depth;
         transform.rotation = Quaternion.Euler(0, camera.transform.eulerAngles.y, 0);
     }

@@ -17,7 +17,7 @@ public static class RashVehicleContacts
     public static int Resolve(RashTraffic highway,RashCrossTraffic crossing,float playerDistance)
     {
         int nearbyCrashes=0;
-        const float Radius=6.2699995f;
+        const float Radius=(RashTraffic.VehicleLength+RashTraffic.VehicleWidth)*.5f;
         foreach(RashCrossTraffic.Car crossCar in crossing.Cars) if(crossCar.Active)
             foreach(RashTraffic.Car traffic in highway.Cars){
                 if(traffic.Respawned||traffic.Wrecked&&crossCar.Wrecked)continue;
@@ -34,7 +34,7 @@ public static class RashVehicleContacts
         for(int i=0;i<crossing.Cars.Count;i++)for(int j=i+1;j<crossing.Cars.Count;j++){
             RashCrossTraffic.Car a=crossing.Cars[i],b=crossing.Cars[j]; if(!a.Active||!b.Active||a.Wrecked&&b.Wrecked)continue;
             if(!Swept(new(a.PreviousLane-b.PreviousLane,a.Distance-b.Distance),new(a.Lane-b.Lane,a.Distance-b.Distance),
-                new(8.36f,4.18f),out float time))continue;
+                new(RashTraffic.VehicleLength,RashTraffic.VehicleWidth),out float time))continue;
             a.Lane=Mathf.Lerp(a.PreviousLane,a.Lane,time);b.Lane=Mathf.Lerp(b.PreviousLane,b.Lane,time);
             a.Wrecked=b.Wrecked=true;
             if(Mathf.Abs(a.Distance-playerDistance)<120)nearbyCrashes++;

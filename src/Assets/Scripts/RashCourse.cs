@@ -31,7 +31,7 @@ public static class RashCourse
     public static int CountryIndex { get; private set; } = -1;
     public static int Level { get; private set; } = 1;
     public static string AssetRoot => string.IsNullOrEmpty(Data.assetRoot) ? "Course" : Data.assetRoot;
-    public static float FinishDistance => 18 + RashCountryCatalog.Get(CountryIndex).miles[Level - 1] * 1609.344f;
+    public static float FinishDistance => RashRaceState.StartDistance + RashCountryCatalog.Get(CountryIndex).miles[Level - 1] * RashRaceState.UnitsPerMile;
 
     public static void Initialize()
     {
@@ -51,7 +51,7 @@ public static class RashCourse
         Data = JsonUtility.FromJson<Course>(asset.text);
         CountryIndex = countryIndex;
         Level = level;
-        UnitsPerNative = (FinishDistance - 18) / (Data.nativeFinish - Data.nativeStart);
+        UnitsPerNative = (FinishDistance - RashRaceState.StartDistance) / (Data.nativeFinish - Data.nativeStart);
         centers = new Vector3[Data.turn.Length];
         angles = new float[centers.Length];
         for (int n = Data.nativeStart + 1; n < centers.Length; n++)
@@ -73,8 +73,8 @@ public static class RashCourse
             Intersections[n] = Distance((Data.junctions[n].start + Data.junctions[n].end) * .5f);
         return true;
     }
-    public static float Distance(float native) => 18 + (native - Data.nativeStart) * UnitsPerNative;
-    static float Index(float distance) => Data.nativeStart + (distance - 18) / UnitsPerNative;
+    public static float Distance(float native) => RashRaceState.StartDistance + (native - Data.nativeStart) * UnitsPerNative;
+    static float Index(float distance) => Data.nativeStart + (distance - RashRaceState.StartDistance) / UnitsPerNative;
     public static Model FindModel(int id) => Array.Find(Data.models, m => m.id == id);
     public static float Heading(float distance)
     {
@@ -143,8 +143,8 @@ public sealed class RashCrashFlight
         float beforeZ, float beforeLane, float hitZ, float hitLane, float contact)
     {
         float riderZ = hitZ - Mathf.Lerp(car.PreviousDistance, car.Distance, contact);
-        bool overhead = Mathf.Abs(beforeLane - car.Lane) > 2.09f &&
-            Mathf.Abs(riderZ) < 4.18f;
+        bool overhead = Mathf.Abs(beforeLane - car.Lane) > RashTraffic.VehicleWidth * .5f &&
+            Mathf.Abs(riderZ) < RashTraffic.VehicleLength * .5f;
         if (overhead) return OverRoof(speed);
         return car.Speed >= 0 ? null : HeadOn(speed - car.Speed);
     }

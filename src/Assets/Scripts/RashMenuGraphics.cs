@@ -114,8 +114,8 @@ public sealed class RashMenuGraphics
     }
     public static Rect OpeningHitRect(int index,bool hasContinue,Rect destination)
     {
-        return new Rect(destination.x+92f*destination.width/320f,destination.y+(OpeningY(index,hasContinue)-1)*destination.height/224f,
-            136f*destination.width/320f,9f*destination.height/224f);
+        return new Rect(destination.x+92f*destination.width/Width,destination.y+(OpeningY(index,hasContinue)-1)*destination.height/Height,
+            136f*destination.width/Width,9f*destination.height/Height);
     }
     public Texture2D Main(string country,int level,int cash,int selected,string[] items,float animationTime=-1f,string playerName="PLAYER A",bool animateBackground=true,bool completed=false)
     {

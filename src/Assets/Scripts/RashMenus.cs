@@ -73,7 +73,7 @@ public sealed class RashOptions
         {
             if (back || select) { Page = View.Cheats; return null; }
             int dw = h != 0 ? h : v;
-            inventory.HeldWeapon = (RashWeapon)(((int)inventory.HeldWeapon + dw + 6) % 6);
+            inventory.HeldWeapon = (RashWeapon)(((int)inventory.HeldWeapon + dw + RashCombat.WeaponCount) % RashCombat.WeaponCount);
             return null;
         }
         if (Page == View.Level)

@@ -114,7 +114,7 @@ public sealed class RashPolice
             while (patrol < PatrolPoints.Length && race.PlayerDistance > PatrolPoints[patrol] + 160f) patrol++;
             float unitsPerNative = RashCourse.UnitsPerNative > 0f ? RashCourse.UnitsPerNative : 4.836826f;
             float nativeDistance = (RashCourse.Data != null ? RashCourse.Data.nativeStart : 8)
-                + (race.PlayerDistance - 18f) / unitsPerNative;
+                + (race.PlayerDistance - RashRaceState.StartDistance) / unitsPerNative;
             bool nativePursuit = NativePursuitEnabled && !NativePursuitSpawned
                 && NativeProgressTrigger(race.Elapsed, nativeDistance, StageLevel);
             bool stragglerPursuit = NativePursuitEnabled && !StragglerPursuitSpawned

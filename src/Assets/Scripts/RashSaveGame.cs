@@ -43,9 +43,9 @@ public static class RashSaveGame
         }
         catch (ArgumentException) { return false; }
         if (value == null || value.version != 1 || value.garage == null || value.garage.version != 1
-            || value.garage.cash < 0 || value.garage.cash > 327670 || value.garage.bike < 0 || value.garage.bike > 14
+            || value.garage.cash < 0 || value.garage.cash > RashGarage.MaxCash || value.garage.bike < 0 || value.garage.bike > 14
             || value.garage.upgrades < 0 || value.garage.upgrades > 15 || value.player == null
-            || value.country < 0 || value.country > 6 || value.level < 1 || value.level > 5 || value.weapon < 0 || value.weapon >= 6) { value = null; return false; }
+            || value.country < 0 || value.country > 6 || value.level < 1 || value.level > 5 || value.weapon < 0 || value.weapon >= RashCombat.WeaponCount) { value = null; return false; }
         value.player.Validate();
         return true;
     }

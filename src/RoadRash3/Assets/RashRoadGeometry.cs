@@ -8,7 +8,7 @@ for(int row=0;row<rows.Length;row++){vertices[row*2]=RashCourse.Point(rows[row],
 if(row==rows.Length-1)break;float f=(rows[row]+rows[row+1])*.5f;if((verge||edge)&&Junction(f))continue;if(dashed&&Mathf.FloorToInt(f/Step)%2==1)continue;int n=row*2;triangles.AddRange(new[]{n,n+2,n+1,n+1,n+2,n+3});}
 return Mesh(name,vertices,uv,triangles);}
 public static Mesh Intersection(float distance){float[] rows=Rows(distance-HalfJunction,distance+HalfJunction);
-float half=7.734375f;
+float half=RashRaceState.RoadWidth*.5f;
 float[] lanes={-Landscape,-half-2.8f,-half,half,half+2.8f,Landscape};
 var vertices=new Vector3[rows.Length*lanes.Length];var uv=new Vector2[vertices.Length];var triangles=new List<int>();
 for(int row=0;row<rows.Length;row++)for(int lane=0;lane<lanes.Length;lane++){int n=row*lanes.Length+lane;vertices[n]=RashCourse.Point(rows[row],lanes[lane])+Vector3.up*IntersectionLift;uv[n]=new Vector2(lanes[lane]/12f,rows[row]/Step);if(row<rows.Length-1&&lane<lanes.Length-1)triangles.AddRange(new[]{n,n+lanes.Length,n+1,n+1,n+lanes.Length,n+lanes.Length+1});}

@@ -52,7 +52,7 @@ public sealed class RashTraffic {
         float dx = oldLane - car.Lane, da = oldDistance - car.PreviousDistance;  // player minus traffic
         float rx = lane - oldLane, ra = distance - car.Distance - da;
         float enter = 0, exit = 1;
-        bool hit = Clip(dx, rx, 2.54f, ref enter, ref exit) && Clip(da, ra, 4.6299996f, ref enter, ref exit);
+        bool hit = Clip(dx, rx, VehicleWidth * .5f + PlayerRadius, ref enter, ref exit) && Clip(da, ra, VehicleLength * .5f + PlayerRadius, ref enter, ref exit);
         contact = enter;
         return hit;
     }
