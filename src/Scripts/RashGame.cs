@@ -59,7 +59,7 @@ public sealed class RashControllerInput
         if(KeyboardActive||active==null) return RashInputFamily.Keyboard;
         return active is Gamepad?active.layout.IndexOf("Dual",StringComparison.OrdinalIgnoreCase)<0&&(active.description.manufacturer??"").IndexOf("Sony",StringComparison.OrdinalIgnoreCase)<0?RashInputFamily.Xbox:RashInputFamily.PlayStation:RashInputFamily.Genesis;}}
     public RashInputPrompts Prompts=>new RashInputPrompts(PromptFamily);
-    public Gamepad ActiveGamepad=>active as Gamepad is Gamepad g&&g.added?g:Gamepad.current;
+    public Gamepad ActiveGamepad=>active is Gamepad g&&g.added?g:Gamepad.current;
     static KeyControl KeyboardKey(KeyCode key)
     {
         var k=Keyboard.current;if(k==null)return null;
@@ -129,7 +129,7 @@ public sealed class RashControllerInput
         for(int i=0;i<4;i++)if(ax[i]>.55f&&(prev[i]<=.55f||Time.unscaledTime>=repeatAt[i])){bool first=prev[i]<=.55f;edges.Add(dirs[i]);repeatAt[i]=Time.unscaledTime+(first?.35f:.12f);}
         previousDirections=padMovement;
     }
-    public bool Held(KeyCode key)=>KeyboardHeld(key)?true:(!KeyboardActive&&((key==KeyCode.S&&gas)||(key==KeyCode.A&&brake)||(key==KeyCode.D&&attack)));
+    public bool Held(KeyCode key)=>KeyboardHeld(key)||(!KeyboardActive&&((key==KeyCode.S&&gas)||(key==KeyCode.A&&brake)||(key==KeyCode.D&&attack)));
     public bool Down(KeyCode key)=>KeyboardDown(key)||(!KeyboardActive&&edges.Contains(key));
 }
 public static class RashCountryCatalog {

@@ -319,7 +319,7 @@ public sealed class RashMenuGraphics
         }
         RashRiderAppearance appearance=RashRiderAppearance.ForPlayer(player.bikeColor,player.riderColor);
         Color32[] sourceColors=new[]{new Color32(0,182,73,255),new Color32(0,109,73,255),new Color32(0,73,73,255),new Color32(146,219,219,255),new Color32(109,146,182,255),new Color32(73,109,146,255)};
-        Color32[] replacements=new[]{(Color32)appearance.BikeLight,(Color32)appearance.BikeMid,(Color32)appearance.BikeDark,(Color32)appearance.OutfitLight,(Color32)appearance.OutfitMid,(Color32)appearance.OutfitDark};
+        Color32[] replacements={appearance.BikeLight,appearance.BikeMid,appearance.BikeDark,appearance.OutfitLight,appearance.OutfitMid,appearance.OutfitDark};
         for(int py=0;py<80;py++)for(int px=0;px<96;px++)
         {
             Color32 value=previewSource[(79-py)*96+px];

@@ -20,14 +20,14 @@ public sealed class RashPlayerRecovery : MonoBehaviour
     {
         riderAnimation = animator;
         body = animator.GetComponent<SpriteRenderer>();
-        string p = animator.IsPolice ? "police_" : string.Empty;
-        Texture2D bikeTex = Resources.Load<Texture2D>("RoadRash3/Combat/" + p + "bike_fallen");
+        string prefix = animator.IsPolice ? "police_" : string.Empty;
+        Texture2D bikeTex = Resources.Load<Texture2D>("RoadRash3/Combat/" + prefix + "bike_fallen");
         bikeSprite = Sprite.Create(bikeTex, new Rect(0, 0, 96, 80), new Vector2(0.5f, 0.05f), 64f / height);
         // An independent authored crash sequence: any masked residue from
         // the rider's upright pose must not follow the crashed motorcycle.
         for (int frame = 0; frame < crashBikes.Length; frame++)
         {
-            Texture2D tex = Resources.Load<Texture2D>("RoadRash3/Combat/" + p + "bike_crash_0" + frame);
+            Texture2D tex = Resources.Load<Texture2D>("RoadRash3/Combat/" + prefix + "bike_crash_0" + frame);
             if (tex) crashBikes[frame] = Sprite.Create(tex, new Rect(0, 0, 96, 80), new Vector2(0.5f, 0.05f), 64f / height);
         }
         bike = new GameObject("Separated fallen bike").AddComponent<SpriteRenderer>();
@@ -118,7 +118,7 @@ public sealed class RashPlayerRecovery : MonoBehaviour
         bool throwing = phase == RashRaceState.Recovery.Thrown || phase == RashRaceState.Recovery.Exploding;
         // Staged arc: the first part is the near-vertical hurl, the rest
         // stays on the ground.
-        float arcT = throwing ? Mathf.Clamp01(phaseTime / 1f) : 0f;
+        float arcT = throwing ? Mathf.Clamp01(phaseTime) : 0f;
         float vertical = state != null ? state.PlayerThrowHeight : rivalState.ThrowHeight;
         float split = vertical > 1f ? 0.85f : 0.5f;
         riderAnimation.transform.localPosition = Vector3.up

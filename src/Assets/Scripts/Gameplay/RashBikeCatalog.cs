@@ -33,7 +33,7 @@ public static class RashBikeCatalog
             float gameSpeed = speed * 12100f / 58f;
             int gear = 0;
             while (gear < Engine[0] && gameSpeed >= Engine[7 + gear]) gear++;
-            return Engine[1 + gear] * 19f / 34f * RashBikeCatalog.AccelerationPacing;
+            return Engine[1 + gear] * 19f / 34f * AccelerationPacing;
         }
     }
     private static Library data;
@@ -60,7 +60,7 @@ public static class RashBikeCatalog
     public static int UpgradePrice(int bike, int upgrade)
     {
         if (upgrade == 3) return Data.upgradeCoefficients[3] * 10;
-        return (int)(Get(bike).price / 10 * Data.upgradeCoefficients[upgrade] >> 16) * 10;
+        return (Get(bike).price / 10 * Data.upgradeCoefficients[upgrade] >> 16) * 10;
     }
     public static int Prize(int place, int level) => place >= 1 && place <= 15 ?
         Data.payouts[place] * Data.levelMultipliers[Mathf.Clamp(level - 1, 0, 4)] : 0;

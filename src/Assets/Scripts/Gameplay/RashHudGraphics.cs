@@ -61,16 +61,15 @@ public sealed class RashHudGraphics
             Mathf.FloorToInt(elapsed % 60f)), 108, 8, Green);
 
         RectFill(143, 8, 38, 16, Black);
-        string rankText = rank.ToString();
         string suffix = rank == 1 ? "ST" : rank == 2 ? "ND" : rank == 3 ? "RD" : "TH";
-        string placeText = rankText + suffix;
+        string placeText = rank + suffix;
         Text(placeText, 143 + (38 - placeText.Length * 8) / 2, 8);
         Blit(placeLabel, 32, 8, 0, 0, 32, 8, 144, 16);
 
         RectFill(142, 32, 36, 16, Black);
-        string digits = DisplayMph(speed, maxSpeed, elapsed).ToString("000");
+        string mph = DisplayMph(speed, maxSpeed, elapsed).ToString("000");
         for (int i = 0; i < 3; i++)
-            Blit(this.digits, 120, 16, (digits[i] - '0') * 12, 0, 12, 16, 142 + i * 12, 32);
+            Blit(digits, 120, 16, (mph[i] - '0') * 12, 0, 12, 16, 142 + i * 12, 32);
 
         RectFill(192, 11, 33, 5, Dark);
         Bar(194, 11, 31, 5, bike);
