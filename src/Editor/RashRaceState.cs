@@ -348,8 +348,8 @@ public sealed class RashRaceState
             float duration = PlayerRecovery == Recovery.Thrown ? ThrowDuration : PlayerRecovery == Recovery.Prone ? ProneDuration :
                 PlayerRecovery == Recovery.GettingUp ? GetUpDuration : PlayerRecovery == Recovery.Pickup ? PickupDuration :
                 PlayerRecovery == Recovery.Dazed ? KnockoutDazeDuration : 1.2f;
-            float step2 = Mathf.Min(remaining, Mathf.Max(0f, duration - RecoveryPhaseTime));
-            RecoveryTime += step2; RecoveryPhaseTime += step2; remaining -= step2;
+            float phaseStep = Mathf.Min(remaining, Mathf.Max(0f, duration - RecoveryPhaseTime));
+            RecoveryTime += phaseStep; RecoveryPhaseTime += phaseStep; remaining -= phaseStep;
             if (PlayerRecovery == Recovery.Thrown || PlayerRecovery == Recovery.Exploding)
                 FootPosition = playerThrowOrigin + PlayerThrowOffset * Mathf.Clamp01(RecoveryPhaseTime / ThrowDuration);
             if (RecoveryPhaseTime + .000001f < duration) break;
@@ -407,8 +407,8 @@ public sealed class RashRaceState
                 continue;
             }
             float duration = rival.RecoveryState == Recovery.Thrown ? ThrowDuration : rival.RecoveryState == Recovery.Dazed ? KnockoutDazeDuration : PickupDuration;
-            float step2 = Mathf.Min(remaining, Mathf.Max(0f, duration - rival.RecoveryPhaseTime));
-            rival.RecoveryTime += step2; rival.RecoveryPhaseTime += step2; remaining -= step2;
+            float phaseStep = Mathf.Min(remaining, Mathf.Max(0f, duration - rival.RecoveryPhaseTime));
+            rival.RecoveryTime += phaseStep; rival.RecoveryPhaseTime += phaseStep; remaining -= phaseStep;
             if (rival.RecoveryState == Recovery.Thrown)
                 rival.FootPosition = rival.ThrowOrigin + rival.ThrowDisplacement * Mathf.Clamp01(rival.RecoveryPhaseTime / ThrowDuration);
             if (rival.RecoveryPhaseTime < duration) break;

@@ -35,12 +35,12 @@ public sealed class RashPlayerRecovery : MonoBehaviour
         bike.transform.localScale = RashRiderAnimation.Proportions;
         bike.sprite = bikeSprite;
         bike.enabled = false;
-        RashRiderPixels opponentPixels = body.GetComponent<RashRiderPixels>();
-        if (opponentPixels)
+        RashRiderPixels riderPixels = body.GetComponent<RashRiderPixels>();
+        if (riderPixels)
         {
             RashRiderPixels bikePixels = bike.gameObject.AddComponent<RashRiderPixels>();
-            bikePixels.Initialize(opponentPixels.OpponentPalette);
-            if (opponentPixels.HasCustomAppearance) bikePixels.SetAppearance(opponentPixels.Appearance);
+            bikePixels.Initialize(riderPixels.OpponentPalette);
+            if (riderPixels.HasCustomAppearance) bikePixels.SetAppearance(riderPixels.Appearance);
         }
         pixelSprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f), 1f);
         if (withExplosion) sparks = new SpriteRenderer[24];
