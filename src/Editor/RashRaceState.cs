@@ -45,6 +45,7 @@ public sealed class RashRaceState
     public const float KnockoutDazeDuration = 1f, ProneDuration = .5f, GetUpDuration = .3f;
     public const float PlayerFallBeforeRunning = 2.8f;
     static readonly Vector2 ThrowOffset = new Vector2(3.8f, 1.5f);
+    const float ThrowHeight = .9f, GridLaneSpacing = 2.8f;
     public Recovery PlayerRecovery { get; private set; } = Recovery.Riding;
     public float RecoveryTime { get; private set; }
     public bool HasBeenKnockedOut { get; private set; }
@@ -127,7 +128,7 @@ public sealed class RashRaceState
     public void Reset()
     {
         PlayerCoast.Reset(); lastRidingSpeed = 0f; State = Phase.Countdown; Countdown = 3f; Elapsed = 0f; AdviserProvoked = 0;
-        PlayerDistance = StartDistance; PlayerBalance = 100f; PlayerDown = PlayerStun = 0f; HasBeenKnockedOut = knockoutFall = false; PlayerThrowOffset = ThrowOffset; PlayerThrowHeight = .9f;
+        PlayerDistance = StartDistance; PlayerBalance = 100f; PlayerDown = PlayerStun = 0f; HasBeenKnockedOut = knockoutFall = false; PlayerThrowOffset = ThrowOffset; PlayerThrowHeight = ThrowHeight;
         bumpCooldown = 0f; BumpEventVersion = 0; BumpPan = 0f; BikeHealth = 100f; PlayerRecovery = Recovery.Riding;
         RecoveryPhaseTime = RecoveryTime = 0f; WalkInput = Vector2.zero; GameOverReason = null; PlayerLane = 0; BikePosition = FootPosition = new Vector2(0, StartDistance); obstacleGrace = 0f; PlayerFinishTime = -1f; PlayerFalls = Knockdowns = 0; playerHitCooldown = 0f;
         PlayerAttacker = -1;
@@ -137,10 +138,10 @@ public sealed class RashRaceState
         nextRivalAttackTime = 0f; PlayerReaction = 0f; PlayerAttackWindup = 0f; WeaponEvent = null; WeaponEventVersion = 0;
         for (int i = 0; i < RivalCount; i++) { var r = Rivals[i];
             r.Coast.Reset();
-            r.Distance = 26f + (4 - i / 3) * 8; r.Lane = (i % 3 - 1) * 2.8f * RoadScale; r.TargetLane = r.Lane;
+            r.Distance = 26f + (4 - i / 3) * 8; r.Lane = (i % 3 - 1) * GridLaneSpacing * RoadScale; r.TargetLane = r.Lane;
             r.Speed = r.Stun = r.Recoil = r.Down = r.HitCooldown = r.ShoveRecovery = r.KickSlideTime = r.BodyShoveCooldown = 0f; r.Contender = false; r.OilReleased = true; r.Balance = 100f; r.Falls = 0; r.FinishTime = -1f; r.HitSide = 1f;
             var rider = RashCampaignRules.ForSlot(StageLevel, i); r.Name = rider.name; r.Weapon = RashCampaignRules.Weapon(rider.weapon); r.NativePerformanceClass = rider.performance; r.Reaction = 0f; r.AttackCooldown = (12f + i * .5f) / AggressionRate; r.DecisionTime = i * .03f; r.AttackWindup = 0f; r.AttackStarted = false; r.ProvokedFor = 0f; r.Opportunist = r.Name == "SCAB BOY" || r.Name == "AXLE"; r.RubberBand = 0f; r.CatchupDelay = 4f; r.RecoveryState = Recovery.Riding; r.CrashGrace = r.RecoveryPhaseTime = r.RecoveryTime = 0f;
-            r.FootPosition = r.BikePosition = new Vector2(r.Lane, r.Distance); r.ThrowOrigin = r.FootPosition; r.ThrowDisplacement = ThrowOffset; r.ThrowHeight = .9f; r.CollisionDaze = false; r.RunOverCooldown = 0f; r.LaunchWheelie = true; r.WheelieAmount = 0f; r.Hazards.Reset(); }
+            r.FootPosition = r.BikePosition = new Vector2(r.Lane, r.Distance); r.ThrowOrigin = r.FootPosition; r.ThrowDisplacement = ThrowOffset; r.ThrowHeight = ThrowHeight; r.CollisionDaze = false; r.RunOverCooldown = 0f; r.LaunchWheelie = true; r.WheelieAmount = 0f; r.Hazards.Reset(); }
     }
     public void AdvanceCountdown(float dt)
     {
@@ -174,7 +175,7 @@ public sealed class RashRaceState
     void BeginPlayerFall(bool staminaKnockout = false, bool countWreck = true)
     {
         if (countWreck && LifetimeStats != null) LifetimeStats.wrecks++;
-        knockoutFall = staminaKnockout; PlayerThrowOffset = ThrowOffset; PlayerThrowHeight = .9f;
+        knockoutFall = staminaKnockout; PlayerThrowOffset = ThrowOffset; PlayerThrowHeight = ThrowHeight;
         if (staminaKnockout) HasBeenKnockedOut = true;
         PlayerRecovery = Recovery.Thrown; RecoveryTime = RecoveryPhaseTime = 0f;
         BikePosition = FootPosition = playerThrowOrigin = new Vector2(PlayerLane, PlayerDistance);
@@ -207,7 +208,7 @@ public sealed class RashRaceState
         rival.Falls++;
         rival.RecoveryState = Recovery.Thrown; rival.RecoveryTime = rival.RecoveryPhaseTime = 0f;
         rival.FootPosition = rival.BikePosition = new Vector2(rival.Lane, rival.Distance);
-        rival.ThrowOrigin = rival.FootPosition; rival.ThrowDisplacement = ThrowOffset; rival.ThrowHeight = .9f; rival.CollisionDaze = false;
+        rival.ThrowOrigin = rival.FootPosition; rival.ThrowDisplacement = ThrowOffset; rival.ThrowHeight = ThrowHeight; rival.CollisionDaze = false;
         if (coast) rival.Coast.Begin(rival.BikePosition, previousSpeed);
         rival.LaunchWheelie = true; rival.WheelieAmount = 0f; rival.Hazards.Reset();
     }
@@ -232,7 +233,7 @@ public sealed class RashRaceState
     public bool RunOverRider(Rival rider)
     {
         if (State != Phase.Running || rider.Down <= 0f || rider.RunOverCooldown > 0f) return false;
-        rider.Hazards.Reset(); rider.ThrowOrigin = rider.FootPosition; rider.ThrowDisplacement = ThrowOffset; rider.ThrowHeight = .9f;
+        rider.Hazards.Reset(); rider.ThrowOrigin = rider.FootPosition; rider.ThrowDisplacement = ThrowOffset; rider.ThrowHeight = ThrowHeight;
         rider.CollisionDaze = false; rider.RecoveryState = Recovery.Thrown; rider.RecoveryTime = rider.RecoveryPhaseTime = 0f;
         rider.RunOverCooldown = 1.4f; rider.Falls++; return true;
     }
@@ -438,7 +439,7 @@ public sealed class RashRaceState
         float limit=FinishDistance+10f+index/3*5;
         rival.Distance=Mathf.Min(limit,rival.Distance+(previous+rival.Speed)*.5f*Mathf.Min(dt,previous/60f));
         if (rival.Distance>=limit) rival.Speed=0f;
-        rival.Lane=Mathf.MoveTowards(rival.Lane,(index%3-1)*2.8f*RoadScale,dt*2f);
+        rival.Lane=Mathf.MoveTowards(rival.Lane,(index%3-1)*GridLaneSpacing*RoadScale,dt*2f);
     }
     public void Step(float dt, float playerDistance, float playerLane, float playerSpeed, Func<float, float> curvature)
     {

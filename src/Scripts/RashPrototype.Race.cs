@@ -249,11 +249,11 @@ public sealed partial class RashPrototype {
             }
         }
         if (race.PlayerAttackWindup > 0 && (race.PlayerAttackWindup = Mathf.Max(0, race.PlayerAttackWindup - dt)) == 0 && riding) {
-            var strike = race.PlayerAttackKind;
+            var strike = race.PlayerAttackKind; var strikeWeapon = strike == RashStrike.Weapon ? weapon : RashWeapon.None;
             if (near >= 0 && Mathf.Abs(race.Rivals[near].Distance - race.PlayerDistance) < 3.2f && Mathf.Abs(race.Rivals[near].Lane - lane) < 2.3f && race.StrikeRival(near, strike, left ? -1 : 1)) {
-                audio.CombatHit(strike == RashStrike.Weapon ? weapon : RashWeapon.None, (race.Rivals[near].Lane - lane) / 8, RashCombat.FemaleVoice(race.Rivals[near].Name)); haptics.Pulse(.4f, .6f, .12f);
+                audio.CombatHit(strikeWeapon, (race.Rivals[near].Lane - lane) / 8, RashCombat.FemaleVoice(race.Rivals[near].Name)); haptics.Pulse(.4f, .6f, .12f);
             }
-            if (police.Active && Mathf.Abs(police.Rider.Distance - race.PlayerDistance) < 3.2f && Mathf.Abs(police.Rider.Lane - lane) < 2.3f) { police.Hit(race, strike, strike == RashStrike.Weapon ? weapon : RashWeapon.None); audio.CombatHit(strike == RashStrike.Weapon ? weapon : RashWeapon.None); }
+            if (police.Active && Mathf.Abs(police.Rider.Distance - race.PlayerDistance) < 3.2f && Mathf.Abs(police.Rider.Lane - lane) < 2.3f) { police.Hit(race, strike, strikeWeapon); audio.CombatHit(strikeWeapon); }
             foreach (var a in actors.Actors) if (Mathf.Abs(a.Distance - race.PlayerDistance) < 3.2f && Mathf.Abs(a.Lane - lane) < 2.3f && actors.Punch(a)) audio.Person(a);
         }
         for (int i = 0; i < rivals.Length; i++) {
